@@ -706,7 +706,7 @@ namespace Elravo.Api
 											// inserted object. The list therefore receives a
 											// reference item rather than the model.
 											Type modelDependencyItemType = rList.ElementType.DotNetType;
-											rObj = StaticUtils.ReflectUtils.FastCreateObject(modelDependencyItemType, new Type[] { typeof(ulong) }, new object[] { new ulong[] { aModel.Id } });
+											rObj = Utils.StaticUtils.ReflectUtils.FastCreateObject(modelDependencyItemType, new Type[] { typeof(ulong) }, new object[] { new ulong[] { aModel.Id } });
 											break;
 
 										default:
@@ -977,7 +977,7 @@ namespace Elravo.Api
                 }
                 else
                 {
-                    StaticUtils.DebugUtils.Fail("Got an object of type '{0}', which was unexpected for a model list", item.GetType().Name);
+                    Utils.StaticUtils.DebugUtils.Fail("Got an object of type '{0}', which was unexpected for a model list", item.GetType().Name);
                 }
             }
 			return rList;
