@@ -31,7 +31,7 @@ using Elravo.Models.Worlds;
 using Elravo.Models.Worlds.Tools;
 using Elravo.Utils.Data;
 using Elravo.Utils.Exceptions;
-using Elravo.Wpf.Framework.Graph;
+using Elravo.Wpf.Framework.Controls;
 using System.Windows.Media;
 using ExtensionMethods = Elravo.ModelFramework.Utils.ExtensionMethods;
 using Elravo.Utils;

@@ -13,7 +13,6 @@ using System.Text;
 using System.Windows.Media;
 
 using Elravo.Api.Parsing;
-using Elravo.Api.Properties;
 using Elravo.Models.General.ModelCustomization;
 using Elravo.Utils;
 using Elravo.Utils.Data;

@@ -337,30 +337,39 @@ namespace Elravo.ModelFramework.ProjectPartitioning
 namespace Elravo.ModelFramework.Locking
 {
 	/// <summary>
-	/// Claims of objects: in the stand-in every object is claimed by this user unless it was
-	/// marked as claimed by someone else.
+	/// Claims of objects in a multi-user project: each claim names the user that holds it.
+	/// An object nobody else claims counts as acquired by this user.
 	/// </summary>
 	public class LockManager
 	{
-		private readonly HashSet<ulong> mClaimedByOthers = new HashSet<ulong>();
+		private readonly Dictionary<ulong, Tuple<string, Guid>> mClaims = new Dictionary<ulong, Tuple<string, Guid>>();
 
 		public static LockManager Instance { get; } = new LockManager();
 
+		public string UserName { get; set; } = Environment.UserName;
+
+		public Guid UserGuid { get; set; } = Guid.NewGuid();
+
 		public bool IsAcquired(BusinessModel aModel)
 		{
-			return !mClaimedByOthers.Contains(aModel.Id);
+			Tuple<string, Guid> claim;
+			return !mClaims.TryGetValue(aModel.Id, out claim) || claim.Item2 == UserGuid;
 		}
 
-		public void SetClaimedByOther(BusinessModel aModel, bool aClaimed)
+		/// <summary>Claims the object for the named user; a null name releases it.</summary>
+		public void SetClaim(BusinessModel aModel, string aUserName, Guid aUserGuid)
 		{
-			if (aClaimed)
-			{
-				mClaimedByOthers.Add(aModel.Id);
-			}
+			if (aUserName == null)
+				mClaims.Remove(aModel.Id);
 			else
-			{
-				mClaimedByOthers.Remove(aModel.Id);
-			}
+				mClaims[aModel.Id] = Tuple.Create(aUserName, aUserGuid);
+		}
+
+		/// <summary>The name and guid of the user holding the claim, or null.</summary>
+		public Tuple<string, Guid> GetClaim(BusinessModel aModel)
+		{
+			Tuple<string, Guid> claim;
+			return mClaims.TryGetValue(aModel.Id, out claim) ? claim : null;
 		}
 	}
 }

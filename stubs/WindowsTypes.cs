@@ -34,6 +34,15 @@ namespace Elravo.ModelFramework.Types
 {
 	public class Color
 	{
+		public Color()
+		{
+		}
+
+		public Color(System.Windows.Media.Color aNativeColor)
+		{
+			NativeColor = aNativeColor;
+		}
+
 		public System.Windows.Media.Color NativeColor { get; set; }
 	}
 }

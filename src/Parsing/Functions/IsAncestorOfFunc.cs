@@ -46,7 +46,7 @@ namespace Elravo.Api.Parsing.Functions
 			Token lToken = aTokens.GetToken(0);
 			// self is taken only when a self object exists. Otherwise the token goes to
 			// ParseAndAddObject with a null self object.
-			if (lToken.IsReservedWord(ReservedWordToken.ReservedWords.self) && aSelfObject != null)
+			if (lToken.IsReservedWord(ReservedWordToken.ReservedWords.Self) && aSelfObject != null)
 			{
 				i = 1;
 				lFilter.TargetId = aSelfObject.Id;

@@ -46,7 +46,7 @@ namespace Elravo.Api.Parsing.Functions
 			Token lToken = aTokens.GetToken(0);
 			// The self keyword counts only when a self object is given. Without one, the token is
 			// parsed as an ordinary object reference.
-			if (lToken.IsReservedWord(ReservedWordToken.ReservedWords.self) && aSelfObject != null)
+			if (lToken.IsReservedWord(ReservedWordToken.ReservedWords.Self) && aSelfObject != null)
 			{
 				i = 1;
 				lFilter.TargetId = aSelfObject.Id;
