@@ -1,4 +1,8 @@
+using System;
+using System.IO;
 using System.Linq;
+using Elravo.ModelFramework.Locking;
+using Elravo.Server.Client;
 using Xunit;
 
 namespace Elravo.Api.Tests
@@ -8,16 +12,103 @@ namespace Elravo.Api.Tests
 	{
 		private readonly World mWorld = new World();
 
-		private string[] Names(string aQuery)
+		private string Names(string aQuery)
 		{
 			ResultSet rs = mWorld.Proxy(mWorld.Root).RunQuery(aQuery);
-			return rs.Rows.Select(r => r.GetDisplayName()).OrderBy(n => n).ToArray();
+			return string.Join(",", rs.Rows.Select(r => r.GetDisplayName()).OrderBy(n => n));
+		}
+
+		[Theory]
+		[InlineData("Age > 10", "Anna,Carl")]
+		[InlineData("Alive = false", "Carl")]
+		[InlineData("Mood = Angry", "Ben")]
+		[InlineData("Color = #FFFF0000", "Anna")]
+		[InlineData("Color = Green", "Carl")]
+		[InlineData("Born < '1950-06-01'", "Carl")]
+		[InlineData("Friend = @Carl", "Anna")]
+		[InlineData("Compare(DisplayName, contains, \"n\")", "Anna,Ben")]
+		[InlineData("Template(eq, Hero)", "Anna")]
+		[InlineData("IsObjectType(noneof, Character)", "World")]
+		[InlineData("Feature(anyof, Stats)", "Anna")]
+		[InlineData("IsDescendantOf(@Anna)", "Ben")]
+		[InlineData("IsAncestorOf(@Ben)", "Anna,World")]
+		[InlineData("Age > 10 and Alive or Mood = Angry", "Anna,Ben")]
+		[InlineData("Compare(DisplayName, matches, \"^[AB]\") and Alive = false", "")]
+		public void EachFunctionKindReturnsItsRows(string aQuery, string aNames)
+		{
+			Assert.Equal(aNames, Names(aQuery));
 		}
 
 		[Fact]
-		public void RunQueryComparesNumbers()
+		public void ClaimedByAndHasConflictFindTheirObjects()
 		{
-			Assert.Equal(new[] { "Anna", "Carl" }, Names("Age > 10"));
+			AwsConnector.Instance.Mode = AwsMode.MultiUser;
+			LockManager.Instance.SetClaim(mWorld.Ben, "eve", Guid.NewGuid());
+			mWorld.Carl.TechnicalName = "Anna";
+			try
+			{
+				Assert.Equal("Ben", Names("ClaimedBy(anyof, \"eve\")"));
+				Assert.Equal("Anna,Carl", Names("HasConflict(TechnicalNames)"));
+			}
+			finally
+			{
+				AwsConnector.Instance.Mode = AwsMode.SingleUser;
+				LockManager.Instance.SetClaim(mWorld.Ben, null, Guid.Empty);
+			}
+		}
+
+		[Fact]
+		public void ClaimedByIsRefusedInSingleUserProjects()
+		{
+			var ex = Assert.Throws<ElravoApiException>(() => Names("ClaimedBy(anyone)"));
+			Assert.Equal(ErrorCode.QuerySyntaxError, ex.ErrorCode);
+		}
+
+		[Theory]
+		[InlineData("Age >")]
+		[InlineData("Unknown(1)")]
+		[InlineData("Template(eq, Nobody)")]
+		[InlineData("Age > 1 limit 0")]
+		public void SyntaxErrorsFailWithQuerySyntaxError(string aQuery)
+		{
+			var ex = Assert.Throws<ElravoApiException>(() => Names(aQuery));
+			Assert.Equal(ErrorCode.QuerySyntaxError, ex.ErrorCode);
+		}
+
+		[Fact]
+		public void OrderLimitAndCsvDumpKeepTheRows()
+		{
+			ResultSet rs = mWorld.Proxy(mWorld.Root).RunQuery("select DisplayName, Age where Age > 1 order by Age desc limit 2");
+			Assert.Equal("70", rs.GetValue(0, 1));
+			string file = Path.GetTempFileName();
+			rs.DumpToCSV(file);
+			Assert.Equal(new[] { "DisplayName,Age", "Carl,70", "Anna,30" }, File.ReadAllLines(file));
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void GroupByKeepsEqualValuesTogether()
+		{
+			ResultSet rs = mWorld.Proxy(mWorld.Root).RunQuery("Age > 1 group by Alive order by Alive");
+			Assert.Equal("Carl", rs.Rows[0].GetDisplayName());
+			Assert.Equal(3, rs.Rows.Count);
+		}
+
+		[Fact]
+		public void CachedResultsAreReusedOnlyWhileEnabled()
+		{
+			QueryTools.ResultCacheEnabled = true;
+			try
+			{
+				ResultSet first = mWorld.Proxy(mWorld.Root).RunQuery("Age > 10");
+				Assert.Same(first, mWorld.Proxy(mWorld.Root).RunQuery("Age > 10"));
+				QueryTools.ResultCacheEnabled = false;
+				Assert.NotSame(first, mWorld.Proxy(mWorld.Root).RunQuery("Age > 10"));
+			}
+			finally
+			{
+				QueryTools.ResultCacheEnabled = false;
+			}
 		}
 	}
 }
