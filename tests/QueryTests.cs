@@ -30,7 +30,7 @@ namespace Elravo.Api.Tests
 		[InlineData("Template(eq, Hero)", "Anna")]
 		[InlineData("IsObjectType(noneof, Character)", "World")]
 		[InlineData("Feature(anyof, Stats)", "Anna")]
-		[InlineData("IsDescendantOf(@Anna)", "Ben")]
+		[InlineData("IsDescendantOf(self)", "Anna,Ben,Carl")]
 		[InlineData("IsAncestorOf(@Ben)", "Anna,World")]
 		[InlineData("Age > 10 and Alive or Mood = Angry", "Anna,Ben")]
 		[InlineData("Compare(DisplayName, matches, \"^[AB]\") and Alive = false", "")]
