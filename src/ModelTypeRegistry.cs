@@ -1,8 +1,10 @@
 /*
  * Describes the model types the API can read and write. A ModelTypeDescriptor lists the public
  * properties of a model class, keyed by lower-case name, each as a ModelPropertyInfo with its
- * data type, accessors and rules; diagram items add PosX, PosY, Width, Height and ZIndex, and
- * script holders add Expression, each written through the matching CustomModelSetter. The static
+ * data type, accessors and rules; diagram items add PosX, PosY, Width, Height, ZIndex, MarkupText,
+ * BBMarkupText and FillColor, variables VariableValueAsBool and VariableValueAsNumber, and script
+ * holders add Expression, each written through the matching CustomModelSetter; a shape's pivot
+ * goes through DisplayNamePositionHelper and its AutoPivot through AutoDisplayNamePositionSetter. The static
  * ModelTypeRegistry builds descriptors once per class and turns column names ("Name" or
  * "Feature.Property") into typed FieldDescriptors, then reads and writes model values through
  * them: base properties through the accessors, template properties through the TraitManager,
@@ -21,6 +23,8 @@ using Elravo.ModelFramework.Scripting;
 using Elravo.ModelFramework.Types;
 using Elravo.Models.General.ModelCustomization;
 using Elravo.Models.General.ModelCustomization.Tools;
+using Elravo.Models.Scripting;
+using Elravo.Models.Worlds;
 using Elravo.Utils.StaticUtils;
 using Elravo.Wpf.Framework.Controls;
 
@@ -186,16 +190,41 @@ namespace Elravo.Api
 				descriptor.Properties["expression"].DataType = PropertyDataType.Text;
 				descriptor.Properties["expression"].DataSubType = PropertyDataSubType.Expresso;
 			}
+			if (typeof(IDiagramItem).IsAssignableFrom(aType))
+			{
+				AddProperty(descriptor, "MarkupText", o => ((IDiagramItem)o).Text, CustomModelSetter.SetMarkupText, PropertyDataType.Text);
+				AddProperty(descriptor, "BBMarkupText", o => ((IDiagramItem)o).Text, CustomModelSetter.SetBBMarkupText, PropertyDataType.Text);
+			}
+			if (typeof(IDiagramItem).IsAssignableFrom(aType) && typeof(ICBackgroundColor).IsAssignableFrom(aType))
+			{
+				AddProperty(descriptor, "FillColor", o => ((ICBackgroundColor)o).BackgroundColor, CustomModelSetter.SetFillColor, PropertyDataType.Color);
+			}
+			if (typeof(Variable).IsAssignableFrom(aType))
+			{
+				AddProperty(descriptor, "VariableValueAsBool", o => ((Variable)o).DefaultValue, CustomModelSetter.SetVariableValueAsBool, PropertyDataType.Boolean);
+				AddProperty(descriptor, "VariableValueAsNumber", o => ((Variable)o).DefaultValue, CustomModelSetter.SetVariableValueAsNumber);
+			}
+			if (typeof(ICShape).IsAssignableFrom(aType))
+			{
+				foreach (string name in new[] { "pivotx", "pivoty" })
+				{
+					var helper = new DisplayNamePositionHelper(descriptor.Properties[name]);
+					descriptor.Properties[name].GetValue = helper.Getter;
+					descriptor.Properties[name].SetValue = helper.Setter;
+				}
+				descriptor.Properties["autopivot"].SetValue = new AutoDisplayNamePositionSetter(descriptor.Properties["autopivot"].SetValue).Setter;
+			}
 			descriptor.HasDisplayName = descriptor.Properties.ContainsKey("displayname");
 			descriptor.HasPreviewImage = descriptor.Properties.ContainsKey("previewimageasset");
 			return descriptor;
 		}
 
-		private static void AddProperty(ModelTypeDescriptor aDescriptor, string aName, ReflectUtils.ValueGetter aGetter, ReflectUtils.ValueSetter aSetter)
+		private static void AddProperty(ModelTypeDescriptor aDescriptor, string aName, ReflectUtils.ValueGetter aGetter, ReflectUtils.ValueSetter aSetter,
+			PropertyDataType aDataType = PropertyDataType.FloatingPoint)
 		{
 			aDescriptor.Properties[aName.ToLowerInvariant()] = new ModelPropertyInfo
 			{
-				Name = aName, DataType = PropertyDataType.FloatingPoint, GetValue = aGetter, SetValue = aSetter
+				Name = aName, DataType = aDataType, GetValue = aGetter, SetValue = aSetter
 			};
 		}
 
@@ -403,7 +432,8 @@ namespace Elravo.Api
 				throw new ElravoApiException(ErrorCode.AccessDenied, aField.FieldName + " is read-only");
 			}
 			PropertyInfo property = aModel.GetType().GetProperty(info.Name);
-			info.SetValue(aModel, property == null ? aValue : ConvertValue(aValue, property.PropertyType));
+			Type type = property != null ? property.PropertyType : info.DataType == PropertyDataType.Color ? typeof(Color) : null;
+			info.SetValue(aModel, type == null ? aValue : ConvertValue(aValue, type));
 		}
 
 		private static object ConvertValue(object aValue, Type aType)

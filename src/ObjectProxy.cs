@@ -706,7 +706,7 @@ namespace Elravo.Api
 											// inserted object. The list therefore receives a
 											// reference item rather than the model.
 											Type modelDependencyItemType = rList.ElementType.DotNetType;
-											rObj = Utils.StaticUtils.ReflectUtils.FastCreateObject(modelDependencyItemType, new Type[] { typeof(ulong) }, new object[] { new ulong[] { aModel.Id } });
+											rObj = Utils.StaticUtils.ReflectUtils.FastCreateObject(modelDependencyItemType, new Type[] { typeof(ulong) }, new object[] { aModel.Id });
 											break;
 
 										default:

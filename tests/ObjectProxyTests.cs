@@ -5,6 +5,11 @@ using Elravo.Editor.Scripting;
 using Elravo.ModelFramework;
 using Elravo.ModelFramework.Locking;
 using Elravo.ModelFramework.Scripting;
+using Elravo.ModelFramework.Utils;
+using Elravo.Models.General.ModelCustomization;
+using Elravo.Models.Scripting;
+using Elravo.Models.Worlds;
+using Elravo.Wpf.Framework.Controls;
 using Xunit;
 
 namespace Elravo.Api.Tests
@@ -12,6 +17,19 @@ namespace Elravo.Api.Tests
 	public class Box : DiagramItem, IModelWithExpression
 	{
 		public ScriptTraitExpression Expression { get; set; }
+	}
+
+	public class Cast : HierarchicalModel
+	{
+		public CustodianObservableList<ModelReference<Character>> Members { get; } = new CustodianObservableList<ModelReference<Character>>();
+	}
+
+	public class Area : DiagramItem, ICShape
+	{
+		public bool AutoPivot { get; set; }
+		public double PivotX { get; set; }
+		public double PivotY { get; set; }
+		public Point[] Points { get; set; }
 	}
 
 	[Collection("repository")]
@@ -73,6 +91,125 @@ namespace Elravo.Api.Tests
 			Assert.True(box.IsValidExpressoScript("a = (1 + 2)"));
 			var ex = Assert.Throws<ElravoApiException>(() => box.ValidateExpressoScript("a = (1 + 2"));
 			Assert.Equal(ErrorCode.ScriptingError, ex.ErrorCode);
+		}
+	
+
+		[Fact]
+		public void AddsAndRemovesPins()
+		{
+			var box = ModelRepository.Instance.Add(new Box { Parent = mWorld.Root });
+			ObjectProxy proxy = mWorld.Proxy(box);
+			ObjectProxy first = proxy.AddInputPin();
+			proxy.AddInputPin();
+			proxy.AddOutputPin();
+			proxy.RemoveInputPin(0);
+			Assert.Single(box.InputPins);
+			Assert.DoesNotContain(first.Id, box.InputPins.Select(p => p.Id));
+			Assert.Single(proxy.GetOutputPins());
+			Assert.Throws<IndexOutOfRangeException>(() => proxy.RemoveOutputPin(1));
+		}
+
+		[Fact]
+		public void EditsTheAttachmentStrip()
+		{
+			ObjectProxy anna = mWorld.Proxy(mWorld.Anna), ben = mWorld.Proxy(mWorld.Ben), carl = mWorld.Proxy(mWorld.Carl);
+			anna.AddAttachmentToStrip("Attachments", carl);
+			anna.InsertAttachmentIntoStrip("Attachments", ben, 0);
+			Assert.Equal(new[] { "Ben", "Carl" }, anna.GetAttachments().Select(a => a.GetDisplayName()));
+			Assert.Equal(1, anna.FindIndex("Attachments", carl));
+			Assert.False(anna.MayAddAttachmentToStrip("Attachments", carl));
+			Assert.False(anna.MayInsertAttachmentIntoStrip("Attachments", mWorld.Proxy(mWorld.Root), 3));
+			var ex = Assert.Throws<ElravoApiException>(() => anna.InsertAttachmentIntoStrip("Attachments", anna, 0));
+			Assert.Equal(ErrorCode.InvalidObjectForStrip, ex.ErrorCode);
+			anna.RemoveAttachmentFromStrip("Attachments", ben);
+			Assert.Equal(ErrorCode.OutOfRange, Assert.Throws<ElravoApiException>(() => anna.RemoveAttachmentFromStripAtIndex("Attachments", 1)).ErrorCode);
+			anna.RemoveAttachmentFromStripAtIndex("Attachments", 0);
+			Assert.Empty(mWorld.Anna.Attachments);
+			anna.AddAttachmentToStrip("Attachments", ben);
+			anna.ClearStrip("Attachments");
+			Assert.Equal(-1, anna.FindIndex("Attachments", ben));
+		}
+
+		[Fact]
+		public void InsertsAReferenceIntoAnObjectList()
+		{
+			var cast = ModelRepository.Instance.Add(new Cast { Parent = mWorld.Root });
+			mWorld.Proxy(cast).InsertAttachmentIntoStrip("Members", mWorld.Proxy(mWorld.Carl), 0);
+			Assert.Equal(mWorld.Carl.Id, cast.Members.Single().Id);
+		}
+
+		[Fact]
+		public void ReadsAndWritesIdsTextColourUrlAndPartition()
+		{
+			var box = ModelRepository.Instance.Add(new Box { Parent = mWorld.Root, TechnicalName = "B1" });
+			box.ProjectPartition = new Elravo.ModelFramework.ProjectPartitioning.ProjectPartition { Guid = Guid.NewGuid() };
+			ObjectProxy proxy = mWorld.Proxy(box);
+			proxy.SetText("hello");
+			proxy.SetExternalId(null);
+			proxy.SetShortId(9);
+			var red = new System.Windows.Media.Color { A = 255, R = 255 };
+			proxy.SetColor(red);
+			Assert.Equal("hello", box.Text);
+			Assert.Equal("", box.ExternalId);
+			Assert.Equal(9, proxy.GetShortId());
+			Assert.Equal(red, box.Color.NativeColor);
+			Assert.Equal(red, proxy.GetColor());
+			Assert.Equal(box.ProjectPartition.Guid, proxy.GetPartitionId());
+			Assert.Equal(box.GetObjectUrl(true), proxy.GetObjectUrl());
+			Assert.Contains("B1", proxy.GetObjectUrl());
+		}
+
+		[Fact]
+		public void ReadOnlyPropertiesAndQueryBackedListsRefuseChanges()
+		{
+			var friends = ModelRepository.Instance.Add(new TraitOverride { TechnicalName = "Elders", Value = new QueryReferenceStripTraitValue() });
+			friends.MetaData["Value"] = "Age > 50";
+			ModelRepository.Instance.GetModels<FeatureBlueprint>().Single().Traits.Add(friends);
+			mWorld.Hero.Features.Single().Traits.Add(friends);
+			ObjectProxy anna = mWorld.Proxy(mWorld.Anna);
+			Assert.Equal(new[] { "Carl" }, ((System.Collections.Generic.IList<ObjectProxy>)anna["Stats.Elders"]).Select(p => p.GetDisplayName()));
+			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna["IsSane"] = false).ErrorCode);
+			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna.AddAttachmentToStrip("Stats.Elders", mWorld.Proxy(mWorld.Ben))).ErrorCode);
+			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna.ClearStrip("Stats.Elders")).ErrorCode);
+		}
+
+		[Fact]
+		public void SpecialPropertiesGoThroughTheirSetters()
+		{
+			var box = ModelRepository.Instance.Add(new Box { Parent = mWorld.Root });
+			ObjectProxy proxy = mWorld.Proxy(box);
+			var blue = new System.Windows.Media.Color { A = 255, B = 255 };
+			proxy["FillColor"] = blue;
+			proxy["BBMarkupText"] = " [b]hi[/b] ";
+			Assert.Equal(blue, box.BackgroundColor.NativeColor);
+			Assert.Equal(blue, proxy["FillColor"]);
+			Assert.Equal(RTBMarkupUtils.BBToMarkup("[size=11][b]hi[/b][/size]", false, true), box.Text);
+			proxy["MarkupText"] = null;
+			Assert.Equal("", box.Text);
+
+			var variable = ModelRepository.Instance.Add(new Variable { Parent = mWorld.Root });
+			mWorld.Proxy(variable)["VariableValueAsBool"] = 1;
+			Assert.Equal(VariableType.Boolean, variable.DataType);
+			Assert.Equal(true, variable.DefaultValue);
+			var bad = Assert.Throws<ElravoApiException>(() => mWorld.Proxy(variable)["VariableValueAsNumber"] = "many");
+			Assert.Equal(ErrorCode.CouldNotConvertValue, bad.ErrorCode);
+		}
+
+		[Fact]
+		public void ShapePivotIsReadAndWrittenRelativeToThePosition()
+		{
+			var area = ModelRepository.Instance.Add(new Area
+			{
+				Parent = mWorld.Root, Position = new Point(100, 50), AutoPivot = true,
+				Points = new[] { new Point(0, 0), new Point(40, 20) }
+			});
+			ObjectProxy proxy = mWorld.Proxy(area);
+			proxy["PivotX"] = 130;
+			Assert.Equal(30d, area.PivotX);
+			Assert.False(area.AutoPivot);
+			Assert.Equal(130d, proxy["PivotX"]);
+			proxy["AutoPivot"] = true;
+			Assert.Equal(new Point(20, 10), new Point(area.PivotX, area.PivotY));
 		}
 	}
 }
