@@ -1563,6 +1563,7 @@ namespace Elravo.Api
 			if (cm != null)
 			{
 				proxies = CollectionToProxyList(cm.InputPins);
+				SortPins(proxies);
 			}
 
 			return proxies.AsReadOnly();
@@ -1623,6 +1624,7 @@ namespace Elravo.Api
 			if (cm != null)
 			{
 				proxies = CollectionToProxyList(cm.OutputPins);
+				SortPins(proxies);
 			}
 
 			return proxies.AsReadOnly();

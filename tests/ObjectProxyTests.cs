@@ -56,6 +56,36 @@ namespace Elravo.Api.Tests
 		}
 
 		[Fact]
+		public void DescribesPropertiesAndSwitchesTemplates()
+		{
+			ObjectProxy anna = mWorld.Proxy(mWorld.Anna), carl = mWorld.Proxy(mWorld.Carl);
+			Assert.Equal("Angry", anna.GetPropertyInfo("Mood").GetNameOfEnumValue(Mood.Angry));
+			Assert.True(anna.GetPropertyInfo("IsSane").ReadOnly);
+			Assert.True(anna.HasProperty("Stats.Strength"));
+			Assert.False(carl.HasProperty("Stats.Strength"));
+			Assert.False(anna.HasProperty("Nonsense"));
+			Assert.Contains("Stats.Strength", anna.GetAvailableProperties());
+			Assert.DoesNotContain("Stats.Strength", anna.GetAvailableProperties(PropertyFilter.Base));
+			mWorld.Hero.ModelType = new ModelTypeInfo { DotNetType = typeof(Character) };
+			carl.SetTemplate("Hero");
+			Assert.Equal(mWorld.Hero.Id, carl.GetTemplateId());
+			var box = ModelRepository.Instance.Add(new Box { Parent = mWorld.Root });
+			var ex = Assert.Throws<ElravoApiException>(() => mWorld.Proxy(box).SetTemplate(mWorld.Hero.Id));
+			Assert.Equal(ErrorCode.InvalidTemplateType, ex.ErrorCode);
+		}
+
+		[Fact]
+		public void SetsAnObjectReference()
+		{
+			ObjectProxy anna = mWorld.Proxy(mWorld.Anna), ben = mWorld.Proxy(mWorld.Ben);
+			Assert.True(anna.MaySetObjectReference("Friend", ben));
+			Assert.False(anna.MaySetObjectReference("Friend", anna));
+			anna["Friend"] = ben;
+			Assert.Same(mWorld.Ben, mWorld.Anna.Friend);
+			Assert.Equal(ben, anna["Friend"]);
+		}
+
+		[Fact]
 		public void ReadsParentAndChildren()
 		{
 			ObjectProxy anna = mWorld.Proxy(mWorld.Anna);
@@ -100,7 +130,10 @@ namespace Elravo.Api.Tests
 			var box = ModelRepository.Instance.Add(new Box { Parent = mWorld.Root });
 			ObjectProxy proxy = mWorld.Proxy(box);
 			ObjectProxy first = proxy.AddInputPin();
-			proxy.AddInputPin();
+			ObjectProxy second = proxy.AddInputPin();
+			box.InputPins[0].PinIndex = 1;
+			box.InputPins[1].PinIndex = 0;
+			Assert.Equal(new[] { second.Id, first.Id }, proxy.GetInputPins().Select(p => p.Id));
 			proxy.AddOutputPin();
 			proxy.RemoveInputPin(0);
 			Assert.Single(box.InputPins);
