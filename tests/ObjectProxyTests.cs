@@ -40,6 +40,7 @@ namespace Elravo.Api.Tests
 		public void Dispose()
 		{
 			LockManager.Instance.SetClaim(mWorld.Root, null, Guid.Empty);
+			LockManager.Instance.SetClaim(mWorld.Carl, null, Guid.Empty);
 		}
 
 		[Fact]
@@ -204,6 +205,11 @@ namespace Elravo.Api.Tests
 			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna["IsSane"] = false).ErrorCode);
 			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna.AddAttachmentToStrip("Stats.Elders", mWorld.Proxy(mWorld.Ben))).ErrorCode);
 			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna.ClearStrip("Stats.Elders")).ErrorCode);
+
+			LockManager.Instance.SetClaim(mWorld.Carl, "other", Guid.NewGuid());
+			ObjectProxy carl = mWorld.Proxy(mWorld.Carl);
+			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => carl.SetShortId(3)).ErrorCode);
+			Assert.False(carl.MayAddAttachmentToStrip("Attachments", anna));
 		}
 
 		[Fact]
