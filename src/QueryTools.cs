@@ -226,8 +226,8 @@ namespace Elravo.Api
 				// checks on the query text.
 				string query = pair.Key.ToUpper();
 				bool selfIndependent = query.IndexOf("SELF") < 0;
-				bool usesProjectAccess = (query.IndexOf("FROM PROJECT") > 0);
-				bool usesSelfAccess = (query.IndexOf("FROM SELF") > 0);
+				bool usesProjectAccess = (query.IndexOf("FROM PROJECT") >= 0);
+				bool usesSelfAccess = (query.IndexOf("FROM SELF") >= 0);
 
 				// Load factors are 100 by default, 60 for a query without SELF or FROM PROJECT,
 				// and 30 for one with FROM SELF but no FROM PROJECT.

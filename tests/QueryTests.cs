@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using Elravo.ModelFramework;
 using Elravo.ModelFramework.Locking;
+using Elravo.Models.General.ModelCustomization;
 using Elravo.Server.Client;
 using Xunit;
 
@@ -92,6 +94,22 @@ namespace Elravo.Api.Tests
 			ResultSet rs = mWorld.Proxy(mWorld.Root).RunQuery("Age > 1 group by Alive order by Alive");
 			Assert.Equal("Carl", rs.Rows[0].GetDisplayName());
 			Assert.Equal(3, rs.Rows.Count);
+		}
+
+		[Fact]
+		public void ComplexityWeighsAQueryBelowSelfLessThanAnOpenOne()
+		{
+			var elders = ModelRepository.Instance.Add(new TraitOverride { TechnicalName = "Elders", Value = new QueryReferenceStripTraitValue() });
+			ModelRepository.Instance.GetModels<FeatureBlueprint>().Single().Traits.Add(elders);
+			for (int i = 0; i < 1000; i++)
+			{
+				ModelRepository.Instance.Add(new Character());
+			}
+			var objects = Enumerable.Repeat<BusinessModel>(mWorld.Anna, 50).ToList();
+			elders.MetaData["Value"] = "FROM SELF Age > 50";
+			Assert.Equal(QueryTools.Complexity.VeryLow, QueryTools.EstimateComplexity(objects));
+			elders.MetaData["Value"] = "Age > 50";
+			Assert.Equal(QueryTools.Complexity.Low, QueryTools.EstimateComplexity(objects));
 		}
 
 		[Fact]
