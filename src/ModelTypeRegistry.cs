@@ -4,7 +4,8 @@
  * data type, accessors and rules; diagram items add PosX, PosY, Width, Height, ZIndex, MarkupText,
  * BBMarkupText and FillColor, variables VariableValueAsBool and VariableValueAsNumber, and script
  * holders add Expression, each written through the matching CustomModelSetter; a shape's pivot
- * goes through DisplayNamePositionHelper and its AutoPivot through AutoDisplayNamePositionSetter. The static
+ * goes through DisplayNamePositionHelper and its AutoPivot through AutoDisplayNamePositionSetter.
+ * The static
  * ModelTypeRegistry builds descriptors once per class and turns column names ("Name" or
  * "Feature.Property") into typed FieldDescriptors, then reads and writes model values through
  * them: base properties through the accessors, template properties through the TraitManager,
@@ -183,21 +184,18 @@ namespace Elravo.Api
 				AddProperty(descriptor, "Width", o => ((IDiagramItem)o).Size.Width, CustomModelSetter.SetWidth);
 				AddProperty(descriptor, "Height", o => ((IDiagramItem)o).Size.Height, CustomModelSetter.SetHeight);
 				AddProperty(descriptor, "ZIndex", o => ((IDiagramItem)o).ZIndex, CustomModelSetter.SetZIndex);
+				AddProperty(descriptor, "MarkupText", o => ((IDiagramItem)o).Text, CustomModelSetter.SetMarkupText, PropertyDataType.Text);
+				AddProperty(descriptor, "BBMarkupText", o => ((IDiagramItem)o).Text, CustomModelSetter.SetBBMarkupText, PropertyDataType.Text);
+				if (typeof(ICBackgroundColor).IsAssignableFrom(aType))
+				{
+					AddProperty(descriptor, "FillColor", o => ((ICBackgroundColor)o).BackgroundColor, CustomModelSetter.SetFillColor, PropertyDataType.Color);
+				}
 			}
 			if (descriptor.HasExpressionProperty)
 			{
 				AddProperty(descriptor, "Expression", o => ((IModelWithExpression)o).Expression, CustomModelSetter.SetExpression);
 				descriptor.Properties["expression"].DataType = PropertyDataType.Text;
 				descriptor.Properties["expression"].DataSubType = PropertyDataSubType.Expresso;
-			}
-			if (typeof(IDiagramItem).IsAssignableFrom(aType))
-			{
-				AddProperty(descriptor, "MarkupText", o => ((IDiagramItem)o).Text, CustomModelSetter.SetMarkupText, PropertyDataType.Text);
-				AddProperty(descriptor, "BBMarkupText", o => ((IDiagramItem)o).Text, CustomModelSetter.SetBBMarkupText, PropertyDataType.Text);
-			}
-			if (typeof(IDiagramItem).IsAssignableFrom(aType) && typeof(ICBackgroundColor).IsAssignableFrom(aType))
-			{
-				AddProperty(descriptor, "FillColor", o => ((ICBackgroundColor)o).BackgroundColor, CustomModelSetter.SetFillColor, PropertyDataType.Color);
 			}
 			if (typeof(Variable).IsAssignableFrom(aType))
 			{
