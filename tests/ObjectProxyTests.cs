@@ -123,7 +123,6 @@ namespace Elravo.Api.Tests
 			var ex = Assert.Throws<ElravoApiException>(() => box.ValidateExpressoScript("a = (1 + 2"));
 			Assert.Equal(ErrorCode.ScriptingError, ex.ErrorCode);
 		}
-	
 
 		[Fact]
 		public void AddsAndRemovesPins()
@@ -196,10 +195,10 @@ namespace Elravo.Api.Tests
 		[Fact]
 		public void ReadOnlyPropertiesAndQueryBackedListsRefuseChanges()
 		{
-			var friends = ModelRepository.Instance.Add(new TraitOverride { TechnicalName = "Elders", Value = new QueryReferenceStripTraitValue() });
-			friends.MetaData["Value"] = "Age > 50";
-			ModelRepository.Instance.GetModels<FeatureBlueprint>().Single().Traits.Add(friends);
-			mWorld.Hero.Features.Single().Traits.Add(friends);
+			var elders = ModelRepository.Instance.Add(new TraitOverride { TechnicalName = "Elders", Value = new QueryReferenceStripTraitValue() });
+			elders.MetaData["Value"] = "Age > 50";
+			ModelRepository.Instance.GetModels<FeatureBlueprint>().Single().Traits.Add(elders);
+			mWorld.Hero.Features.Single().Traits.Add(elders);
 			ObjectProxy anna = mWorld.Proxy(mWorld.Anna);
 			Assert.Equal(new[] { "Carl" }, ((System.Collections.Generic.IList<ObjectProxy>)anna["Stats.Elders"]).Select(p => p.GetDisplayName()));
 			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => anna["IsSane"] = false).ErrorCode);
