@@ -46,11 +46,26 @@ namespace Elravo.Api
 		public ReflectUtils.ValueSetter SetValue { get; set; }
 
 		/// <summary>
-		/// A slot takes any other object the API supports.
+		/// A slot takes any other object the API supports that is of the property's model class.
 		/// </summary>
 		public bool IsValidSlotObject(BusinessModel aModel, BusinessModel aValue)
 		{
-			return aValue != null && aValue != aModel && ModelTypeRegistry.GetDescriptor(aValue.GetType()) != null;
+			return aValue != null && aValue != aModel && ModelTypeRegistry.GetDescriptor(aValue.GetType()) != null
+				&& GetReferencedType(aModel.GetType().GetProperty(Name)).IsInstanceOfType(aValue);
+		}
+
+		/// <summary>
+		/// The model class a reference property holds (for a list, each element); BaseModel where
+		/// the property names none.
+		/// </summary>
+		private static Type GetReferencedType(PropertyInfo aProperty)
+		{
+			Type type = aProperty == null ? typeof(BaseModel) : aProperty.PropertyType;
+			while (type.IsGenericType && (typeof(ICustodianObservableList).IsAssignableFrom(type) || typeof(IModelReference).IsAssignableFrom(type)))
+			{
+				type = type.GetGenericArguments()[0];
+			}
+			return typeof(BaseModel).IsAssignableFrom(type) ? type : typeof(BaseModel);
 		}
 
 		/// <summary>
@@ -245,7 +260,8 @@ namespace Elravo.Api
 				dataType = PropertyDataType.Boolean;
 			else if (type.IsEnum)
 				dataType = PropertyDataType.Enum;
-			else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
+			// 64-bit whole numbers (ids) are read unchanged: an Integer value is narrowed to int.
+			else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal) || type == typeof(long) || type == typeof(ulong))
 				dataType = PropertyDataType.FloatingPoint;
 			else if (type.IsPrimitive && type != typeof(char) && type != typeof(IntPtr) && type != typeof(UIntPtr))
 				dataType = PropertyDataType.Integer;
@@ -430,7 +446,8 @@ namespace Elravo.Api
 				throw new ElravoApiException(ErrorCode.AccessDenied, aField.FieldName + " is read-only");
 			}
 			PropertyInfo property = aModel.GetType().GetProperty(info.Name);
-			Type type = property != null ? property.PropertyType : info.DataType == PropertyDataType.Color ? typeof(Color) : null;
+			Type type = info.DataSubType == PropertyDataSubType.Expresso ? null
+				: property != null ? property.PropertyType : info.DataType == PropertyDataType.Color ? typeof(Color) : null;
 			info.SetValue(aModel, type == null ? aValue : ConvertValue(aValue, type));
 		}
 

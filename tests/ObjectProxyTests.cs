@@ -81,6 +81,7 @@ namespace Elravo.Api.Tests
 			ObjectProxy anna = mWorld.Proxy(mWorld.Anna), ben = mWorld.Proxy(mWorld.Ben);
 			Assert.True(anna.MaySetObjectReference("Friend", ben));
 			Assert.False(anna.MaySetObjectReference("Friend", anna));
+			Assert.False(anna.MaySetObjectReference("Friend", mWorld.Proxy(mWorld.Root)));
 			anna["Friend"] = ben;
 			Assert.Same(mWorld.Ben, mWorld.Anna.Friend);
 			Assert.Equal(ben, anna["Friend"]);
@@ -122,6 +123,9 @@ namespace Elravo.Api.Tests
 			Assert.True(box.IsValidExpressoScript("a = (1 + 2)"));
 			var ex = Assert.Throws<ElravoApiException>(() => box.ValidateExpressoScript("a = (1 + 2"));
 			Assert.Equal(ErrorCode.ScriptingError, ex.ErrorCode);
+			box["Expression"] = "tide = tide + 1";
+			Assert.Equal("tide = tide + 1", box["Expression"]);
+			Assert.Equal(box.Id, Assert.Single(mWorld.Proxy(mWorld.Root).RunQuery("Compare(Expression, contains, 'tide')").Rows).Id);
 		}
 
 		[Fact]

@@ -86,6 +86,7 @@ namespace Elravo.Api.Tests
 			rs.DumpToCSV(file);
 			Assert.Equal(new[] { "DisplayName,Age", "Carl,70", "Anna,30" }, File.ReadAllLines(file));
 			File.Delete(file);
+			Assert.Equal(string.Format("0x{0:X16}", mWorld.Carl.Id), mWorld.Proxy(mWorld.Root).RunQuery("select Id, DisplayName where Age > 50").GetValue(0, 0));
 		}
 
 		[Fact]
