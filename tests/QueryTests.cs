@@ -31,6 +31,8 @@ namespace Elravo.Api.Tests
 		[InlineData("Compare(DisplayName, contains, \"n\")", "Anna,Ben")]
 		[InlineData("Template(eq, Hero)", "Anna")]
 		[InlineData("IsObjectType(noneof, Character)", "World")]
+		[InlineData("IsObjectType(anyof, Project)", "World")]
+		[InlineData("from project where Age > 10", "Anna,Carl")]
 		[InlineData("Feature(anyof, Stats)", "Anna")]
 		[InlineData("IsDescendantOf(self)", "Anna,Ben,Carl")]
 		[InlineData("IsAncestorOf(@Ben)", "Anna,World")]
@@ -87,6 +89,12 @@ namespace Elravo.Api.Tests
 			Assert.Equal(new[] { "DisplayName,Age", "Carl,70", "Anna,30" }, File.ReadAllLines(file));
 			File.Delete(file);
 			Assert.Equal(string.Format("0x{0:X16}", mWorld.Carl.Id), mWorld.Proxy(mWorld.Root).RunQuery("select Id, DisplayName where Age > 50").GetValue(0, 0));
+			var speed = ModelRepository.Instance.Add(new TraitOverride { TechnicalName = "Speed" });
+			ModelRepository.Instance.GetModels<FeatureBlueprint>().Single().Traits.Add(speed);
+			mWorld.Hero.Features.Single().Traits.Add(speed);
+			rs = mWorld.Proxy(mWorld.Root).RunQuery("select Stats.*, not Stats.Speed where Template(anyof, Hero)");
+			Assert.Equal(new[] { "Stats.Strength" }, rs.Columns.KeyList);
+			Assert.Equal("7", rs.GetValue(0, 0));
 		}
 
 		[Fact]

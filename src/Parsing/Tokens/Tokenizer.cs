@@ -1,6 +1,7 @@
 /*
- * Splits a query text into tokens: identifiers, reserved words (any case), integer and float
- * numbers, 'single' or "double" quoted strings, #colours, @references, operators and brackets.
+ * Splits a query text into tokens: identifiers, reserved words (any case; Project only after
+ * From, elsewhere it names the type), integer and float numbers, 'single' or "double" quoted
+ * strings, #colours, @references, operators and brackets; ".*" is the Star of 'Feature.*'.
  * The list always ends with an end-of-stream token. An unknown character or an unclosed string
  * throws a ParseException.
  */
@@ -12,14 +13,14 @@ namespace Elravo.Api.Parsing.Tokens
 {
 	public static class Tokenizer
 	{
-		private static readonly string[] sOperators = { "->", "==", "!=", "<>", "<=", ">=", "=", "<", ">", "*", ".", "," };
+		private static readonly string[] sOperators = { "->", "==", "!=", "<>", "<=", ">=", "=", "<", ">", ".*", "*", ".", "," };
 
 		private static readonly OperatorToken.OperatorKind[] sOperatorKinds =
 		{
 			OperatorToken.OperatorKind.Dereference, OperatorToken.OperatorKind.Equality, OperatorToken.OperatorKind.Inequality,
 			OperatorToken.OperatorKind.Inequality, OperatorToken.OperatorKind.LessOrEqual, OperatorToken.OperatorKind.GreaterOrEqual,
 			OperatorToken.OperatorKind.Equality, OperatorToken.OperatorKind.Less, OperatorToken.OperatorKind.Greater,
-			OperatorToken.OperatorKind.Star, OperatorToken.OperatorKind.Dot, OperatorToken.OperatorKind.Comma
+			OperatorToken.OperatorKind.Star, OperatorToken.OperatorKind.Star, OperatorToken.OperatorKind.Dot, OperatorToken.OperatorKind.Comma
 		};
 
 		public static TokenList Tokenize(string aText)
@@ -38,6 +39,10 @@ namespace Elravo.Api.Parsing.Tokens
 					break;
 				}
 				Token token = ReadToken(text, pos);
+				if (token.IsReservedWord(ReservedWordToken.ReservedWords.Project) && (tokens.Count == 0 || !tokens[tokens.Count - 1].IsReservedWord(ReservedWordToken.ReservedWords.From)))
+				{
+					token = new IdentifierToken { Value = token.Value, Identifier = token.Value };
+				}
 				token.Position = pos;
 				pos += token.Value.Length;
 				tokens.Add(token);
