@@ -185,12 +185,18 @@ namespace Elravo.Models.General.ModelCustomization.Tools
 		}
 
 		/// <summary>
-		/// The object's own value of the trait, else the trait's value.
+		/// The object's own value of the trait, else the trait's value; a reference strip is never
+		/// shared: an object without its own gets an empty one.
 		/// </summary>
 		public object GetTraitDataValue(IModelWithFeatureStorage aModel, TraitOverride aTrait)
 		{
 			object value;
-			return aModel.FeatureStorage.Values.TryGetValue(aTrait.Id, out value) ? value : aTrait.Value;
+			if (aModel.FeatureStorage.Values.TryGetValue(aTrait.Id, out value))
+			{
+				return value;
+			}
+			return aTrait.Value is ReferenceStripTraitValueModelDependencyCollection
+				? GetOrOverrideTraitDataValue<ReferenceStripTraitValueModelDependencyCollection>(aModel, aTrait.BaseTrait) : aTrait.Value;
 		}
 
 		public void SetTraitDataValue(IModelWithFeatureStorage aModel, TraitOverride aTrait, object aValue)

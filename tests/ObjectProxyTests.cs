@@ -165,6 +165,15 @@ namespace Elravo.Api.Tests
 			anna.AddAttachmentToStrip("Attachments", ben);
 			anna.ClearStrip("Attachments");
 			Assert.Equal(-1, anna.FindIndex("Attachments", ben));
+
+			var ports = ModelRepository.Instance.Add(new TraitOverride { TechnicalName = "Ports", Value = new ReferenceStripTraitValueModelDependencyCollection() });
+			ModelRepository.Instance.GetModels<FeatureBlueprint>().Single().Traits.Add(ports);
+			mWorld.Hero.Features.Single().Traits.Add(ports);
+			mWorld.Carl.FeatureStorage.OriginTemplate = new ModelReference<ModelTemplate>(mWorld.Hero.Id);
+			anna.AddAttachmentToStrip("Stats.Ports", ben);
+			Assert.Empty((System.Collections.Generic.IList<ObjectProxy>)carl["Stats.Ports"]);
+			Assert.Equal(new[] { anna.Id }, mWorld.Proxy(mWorld.Root).RunQuery("Compare(Stats.Ports, anyof, @Ben)").Rows.Select(r => r.Id));
+			Assert.Equal(new[] { carl.Id }, mWorld.Proxy(mWorld.Root).RunQuery("Compare(Stats.Ports, isempty)").Rows.Select(r => r.Id));
 		}
 
 		[Fact]
