@@ -38,11 +38,7 @@ namespace Elravo.Api.Parsing.Tokens
 				{
 					break;
 				}
-				Token token = ReadToken(text, pos);
-				if (token.IsReservedWord(ReservedWordToken.ReservedWords.Project) && (tokens.Count == 0 || !tokens[tokens.Count - 1].IsReservedWord(ReservedWordToken.ReservedWords.From)))
-				{
-					token = new IdentifierToken { Value = token.Value, Identifier = token.Value };
-				}
+				Token token = ReadToken(text, pos, tokens.Count == 0 ? null : tokens[tokens.Count - 1]);
 				token.Position = pos;
 				pos += token.Value.Length;
 				tokens.Add(token);
@@ -51,7 +47,7 @@ namespace Elravo.Api.Parsing.Tokens
 			return new TokenList(tokens);
 		}
 
-		private static Token ReadToken(string aText, int aPos)
+		private static Token ReadToken(string aText, int aPos, Token aPrevious)
 		{
 			char c = aText[aPos];
 			if (c == '(' || c == ')')
@@ -89,7 +85,8 @@ namespace Elravo.Api.Parsing.Tokens
 			{
 				string word = ReadWhile(aText, aPos, IsIdentifierChar);
 				ReservedWordToken.ReservedWords reserved;
-				if (Enum.TryParse(word, true, out reserved) && !char.IsDigit(word[0]))
+				if (Enum.TryParse(word, true, out reserved) && !char.IsDigit(word[0])
+					&& (reserved != ReservedWordToken.ReservedWords.Project || (aPrevious != null && aPrevious.IsReservedWord(ReservedWordToken.ReservedWords.From))))
 				{
 					return new ReservedWordToken { Value = word, Word = reserved };
 				}
