@@ -166,8 +166,8 @@ namespace Elravo.Api
 	    public bool TryGetEnumValueByName(string aName, out int aIndex)
 	    {
 	        // Linear scan over the names using case-sensitive equality; the first match returns
-	        // its key, and aIndex is 0 when nothing matches.
-	        foreach (var it in EnumValues)
+	        // its key, and aIndex is 0 when nothing matches or the property is no enum.
+	        foreach (var it in EnumValues ?? new Dictionary<int, string>())
 	        {
                 if (it.Value == aName)
                 {

@@ -1311,6 +1311,11 @@ namespace Elravo.Api
 			}
 
 			BaseModel model = EnsureModel();
+			if (IsReadOnly)
+			{
+				throw new ElravoApiException(ErrorCode.AccessDenied);
+			}
+
 			ConnectableModel cm = model as ConnectableModel;
 			if (cm != null)
 			{
@@ -1341,6 +1346,11 @@ namespace Elravo.Api
 			}
 
 			BaseModel model = EnsureModel();
+			if (IsReadOnly)
+			{
+				throw new ElravoApiException(ErrorCode.AccessDenied);
+			}
+
 			ConnectableModel cm = model as ConnectableModel;
 			if (cm != null)
 			{

@@ -103,7 +103,7 @@ namespace Elravo.Api
 				foreach (KeyValuePair<ulong, int> pair in templatesUsed)
 				{
 					ModelTemplate template = repo.GetModel<ModelTemplate>(pair.Key);
-					logger.Debug("  {0,6:N0}  {1}", pair.Value, template.TechnicalName);
+					logger.Debug("  {0,6:N0}  {1}", pair.Value, template?.TechnicalName);
 				}
 			}
 
@@ -140,7 +140,7 @@ namespace Elravo.Api
 				{
 					FeatureBlueprint f = repo.GetModel<FeatureBlueprint>(pair.Key);
 
-					logger.Debug("  {0,6:N0}  {1}", pair.Value, f.TechnicalName);
+					logger.Debug("  {0,6:N0}  {1}", pair.Value, f?.TechnicalName);
 				}
 			}
 

@@ -65,6 +65,7 @@ namespace Elravo.Api.Tests
 			Assert.True(anna.HasProperty("Stats.Strength"));
 			Assert.False(carl.HasProperty("Stats.Strength"));
 			Assert.False(anna.HasProperty("Nonsense"));
+			Assert.False(anna.GetPropertyInfo("Age").TryGetEnumValueByName("Calm", out _));
 			Assert.Contains("Stats.Strength", anna.GetAvailableProperties());
 			Assert.DoesNotContain("Stats.Strength", anna.GetAvailableProperties(PropertyFilter.Base));
 			mWorld.Hero.ModelType = new ModelTypeInfo { DotNetType = typeof(Character) };
@@ -144,6 +145,11 @@ namespace Elravo.Api.Tests
 			Assert.DoesNotContain(first.Id, box.InputPins.Select(p => p.Id));
 			Assert.Single(proxy.GetOutputPins());
 			Assert.Throws<IndexOutOfRangeException>(() => proxy.RemoveOutputPin(1));
+			LockManager.Instance.SetClaim(box, "other", Guid.NewGuid());
+			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => proxy.AddInputPin()).ErrorCode);
+			Assert.Equal(ErrorCode.AccessDenied, Assert.Throws<ElravoApiException>(() => proxy.RemoveOutputPin(0)).ErrorCode);
+			Assert.Single(box.InputPins);
+			LockManager.Instance.SetClaim(box, null, Guid.Empty);
 		}
 
 		[Fact]

@@ -29,6 +29,9 @@ namespace Elravo.Api.Tests
 		[InlineData("Born < '1950-06-01'", "Carl")]
 		[InlineData("Friend = @Carl", "Anna")]
 		[InlineData("Compare(DisplayName, contains, \"n\")", "Anna,Ben")]
+		[InlineData("Compare(DisplayName, contains, \"A\", \"false\")", "Anna,Carl")]
+		[InlineData("Compare(DisplayName, contains, \"A\", \"cs\")", "Anna")]
+		[InlineData("Compare(Friend, not isset)", "Ben,Carl,World")]
 		[InlineData("Template(eq, Hero)", "Anna")]
 		[InlineData("IsObjectType(noneof, Character)", "World")]
 		[InlineData("IsObjectType(anyof, Project)", "World")]
@@ -41,6 +44,16 @@ namespace Elravo.Api.Tests
 		public void EachFunctionKindReturnsItsRows(string aQuery, string aNames)
 		{
 			Assert.Equal(aNames, Names(aQuery));
+		}
+
+		[Fact]
+		public void FeatureAllOfNeedsEveryFeatureEvenWhenOneIsUsedTwice()
+		{
+			var repo = ModelRepository.Instance;
+			repo.Add(new FeatureBlueprint { TechnicalName = "Skills" });
+			mWorld.Hero.Features.Add(repo.Add(new FeatureOverride(repo.GetModels<FeatureBlueprint>().First())));
+			Assert.Equal("", Names("Feature(allof, Stats, Skills)"));
+			Assert.Equal("Anna", Names("Feature(allof, Stats)"));
 		}
 
 		[Fact]

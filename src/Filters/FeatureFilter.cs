@@ -98,19 +98,19 @@ namespace Elravo.Api.Filters
 
         private int CountFeatures(ModelTemplate aTemplate, HashSet<ulong> aFeatureSet)
         {
-            int found = 0;
+            HashSet<ulong> found = new HashSet<ulong>();
             foreach (var fe in aTemplate.Features)
             {
                 // Each template feature is mapped to its home feature before comparison, so
-                // FeatureIds are matched against home feature ids.
+                // FeatureIds are matched against home feature ids, each counted once.
                 var homeFeature = mTraitManager.GetHomeFeature(fe);
                 ulong featureId = homeFeature.Id;
                 if (aFeatureSet.Contains(featureId))
                 {
-                    ++found;
+                    found.Add(featureId);
                 }
             }
-            return found;
+            return found.Count;
         }
 
         /// <inheritdoc/>

@@ -19,8 +19,8 @@ namespace Elravo.Api.Filters
         {
             // The first id is the one Equal and NotEqual compare against; with no ids it is 0.
             mPrimaryObjectId = ObjectIds.Count > 0 ? ObjectIds.First() : 0;
-            // Only NotEqual and ContainsNonOf match a candidate whose value is null.
-            mTerminalResult = Relation == CommonFilterRelation.NotEqual || Relation == CommonFilterRelation.ContainsNonOf;
+            // Only IsNotSet, NotEqual and ContainsNonOf match a candidate whose value is null.
+            mTerminalResult = Relation == CommonFilterRelation.IsNotSet || Relation == CommonFilterRelation.NotEqual || Relation == CommonFilterRelation.ContainsNonOf;
             mNullResult = Relation == CommonFilterRelation.Equal;
             base.Initialize();
         }

@@ -62,9 +62,9 @@ namespace Elravo.Api.Filters
                 case CommonFilterRelation.IsNotSet:
                     return strg == null || strg.FeatureStorage.OriginTemplate == null || strg.FeatureStorage.OriginTemplate.Id == 0;
                 case CommonFilterRelation.NotEqual:
-                    return strg == null || strg.FeatureStorage.OriginTemplate == null || strg.FeatureStorage.OriginTemplate.Id != mPrimaryObjectId;
+                    return strg == null || strg.FeatureStorage.OriginTemplate == null || strg.FeatureStorage.OriginTemplate.Id == 0 || strg.FeatureStorage.OriginTemplate.Id != mPrimaryObjectId;
                 case CommonFilterRelation.Equal:
-                    return strg != null && strg.FeatureStorage.OriginTemplate != null && strg.FeatureStorage.OriginTemplate.Id == mPrimaryObjectId;
+                    return strg != null && strg.FeatureStorage.OriginTemplate != null && strg.FeatureStorage.OriginTemplate.Id != 0 && strg.FeatureStorage.OriginTemplate.Id == mPrimaryObjectId;
                 case CommonFilterRelation.ContainsAny:
                     if (strg == null || strg.FeatureStorage.OriginTemplate == null || strg.FeatureStorage.OriginTemplate.Id == 0) {
                         return false;

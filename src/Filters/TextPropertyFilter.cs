@@ -205,7 +205,7 @@ namespace Elravo.Api.Filters
                 case CommonFilterRelation.ContainsNonOf:
                     {
                         if (aValue == null)
-                            return false;
+                            return true;
 
                         foreach (string word in mWords)
                         {

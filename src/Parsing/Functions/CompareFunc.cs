@@ -139,9 +139,10 @@ namespace Elravo.Api.Parsing.Functions
 					if (!ParsingHelper.ParseSeparatorOrEndOfList(aTokens, ref lNextIndex))
 					{
 						lNextIndex = ParsingHelper.ParseTextValue(aTokens, lNextIndex, aSelfObject, out lText);
-						// The flag is on when the parsed text contains the letter s in any case,
-						// so CaseSensitive or cs turn it on.
-						lTextFilter.IsCaseSensitive = lText.IndexOf("s", System.StringComparison.InvariantCultureIgnoreCase) >= 0;
+						// 'true' or 'false' set the flag; any other text turns it on when it
+						// contains the letter s in any case, so CaseSensitive or cs turn it on.
+						bool lFlag;
+						lTextFilter.IsCaseSensitive = bool.TryParse(lText, out lFlag) ? lFlag : lText.IndexOf("s", System.StringComparison.InvariantCultureIgnoreCase) >= 0;
 					}
 
 					// Anything left after the text or the flag fails here, e.g. a fifth argument.
