@@ -5,9 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
-using Elravo.Api.Parsing;
 using Elravo.ModelFramework;
-using Elravo.ModelFramework.Search;
 
 namespace Elravo.Api
 {
@@ -175,28 +173,5 @@ namespace Elravo.Api
 	public interface IResultSetPostFilter
 	{
 		bool IsValidResultSetModel(BaseModel aModel);
-	}
-}
-
-namespace Elravo.Api.Parsing.Functions
-{
-	/// <summary>
-	/// A function that handles 'field relop value' for the data types it names.
-	/// </summary>
-	public interface IDefaultRelopFunction
-	{
-		PropertyDataType[] DefaultDataTypes { get; }
-		FilterBase CreateRelopSearchFilter(FieldDescriptor aField, OperatorToken aRelOp, TokenList aTokens, ObjectProxy aSelfObject);
-		FilterBase CreateSelfRelopSearchFilter(FieldDescriptor aField, OperatorToken aRelOp, object aValue);
-	}
-}
-
-namespace Elravo.Api.Criteria
-{
-	public enum CriteriaType
-	{
-		Filter,
-		AndNodeList,
-		OrNodeList,
 	}
 }

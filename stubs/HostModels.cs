@@ -469,29 +469,3 @@ namespace Elravo.Server.Client
 		}
 	}
 }
-
-namespace System.Windows.Media
-{
-	using System.Globalization;
-
-	public static class ColorConverter
-	{
-		/// <summary>A colour from a known name such as "Red", or from #RRGGBB or #AARRGGBB.</summary>
-		public static object ConvertFromString(string aValue)
-		{
-			if (aValue.StartsWith("#"))
-			{
-				uint v = uint.Parse(aValue.Substring(1), NumberStyles.HexNumber);
-				if (aValue.Length == 7)
-					v |= 0xFF000000;
-				else if (aValue.Length != 9)
-					throw new FormatException(aValue);
-				return new Color { A = (byte)(v >> 24), R = (byte)(v >> 16), G = (byte)(v >> 8), B = (byte)v };
-			}
-			var known = System.Drawing.Color.FromName(aValue);
-			if (!known.IsKnownColor)
-				throw new FormatException(aValue);
-			return new Color { A = known.A, R = known.R, G = known.G, B = known.B };
-		}
-	}
-}
