@@ -70,17 +70,17 @@ namespace Elravo.Api
 		public Dictionary<int, string> EnumValues { get; private set; }
 
 		/// <summary>
-		/// The default constructor.
+		/// Describes one property of the given model type.
 		/// </summary>
 		/// <param name="aModelTypeDescriptor"></param>
-		/// <param name="aModelProp"></param>
-		internal ObjectPropertyInfo(ModelTypeDescriptor aModelTypeDescriptor, FieldDescriptor aModelProp)
+		/// <param name="aField"></param>
+		internal ObjectPropertyInfo(ModelTypeDescriptor aModelTypeDescriptor, FieldDescriptor aField)
 		{
-			DataType = aModelProp.DataType;
-			DataSubType = aModelProp.DataSubType;
-			Name = aModelProp.FieldName;
+			DataType = aField.DataType;
+			DataSubType = aField.DataSubType;
+			Name = aField.FieldName;
 
-			IsCustomProperty = aModelProp.IsCustomProperty;
+			IsCustomProperty = aField.IsCustomProperty;
 			if (!IsCustomProperty)
 			{
 				ModelPropertyInfo propInfo;
@@ -100,7 +100,7 @@ namespace Elravo.Api
 				// Only a built-in field named exactly "Expression" (case-sensitive), on a type
 				// whose descriptor reports HasExpressionProperty, supports scripts; the custom
 				// branch never sets this flag.
-				SupportsExpressoScript = aModelProp.FieldName == "Expression" && aModelTypeDescriptor.HasExpressionProperty;
+				SupportsExpressoScript = aField.FieldName == "Expression" && aModelTypeDescriptor.HasExpressionProperty;
 			}
 			else
 			{
@@ -109,10 +109,10 @@ namespace Elravo.Api
 				ReadOnly = false;
                 if (DataType == PropertyDataType.Enum)
                 {
-                    SetupEnumValues(aModelProp.FeatureInfo.EnumValues);
+                    SetupEnumValues(aField.FeatureInfo.EnumValues);
                 }
 
-				if (aModelProp.DataSubType == PropertyDataSubType.Calculated)
+				if (aField.DataSubType == PropertyDataSubType.Calculated)
 				{
 					IsCalculated = true;
 					ReadOnly = true;
@@ -161,21 +161,21 @@ namespace Elravo.Api
         /// and returns true, if successful, false otherwise.
         /// </summary>
         /// <param name="aName"></param>
-        /// <param name="aIndex"></param>
+        /// <param name="aValue"></param>
         /// <returns></returns>
-	    public bool TryGetEnumValueByName(string aName, out int aIndex)
+	    public bool TryGetEnumValueByName(string aName, out int aValue)
 	    {
 	        // Linear scan over the names using case-sensitive equality; the first match returns
-	        // its key, and aIndex is 0 when nothing matches or the property is no enum.
+	        // its key, and aValue is 0 when nothing matches or the property is no enum.
 	        foreach (var it in EnumValues ?? new Dictionary<int, string>())
 	        {
                 if (it.Value == aName)
                 {
-                    aIndex = it.Key;
+                    aValue = it.Key;
                     return true;
                 }
 	        }
-	        aIndex = 0;
+	        aValue = 0;
 	        return false;
 	    }
 	}

@@ -72,7 +72,7 @@ namespace Elravo.Api
 
 			// 1. Find out how many templates are used
 
-			int cTemplatesUsed = 0;
+			int cObjectsWithTemplate = 0;
 			int cObjectsProcessed = 0;
 
 			// Origin template id -> number of objects built from it; id 0 means no template and is
@@ -91,14 +91,14 @@ namespace Elravo.Api
 						templatesUsed.TryGetValue(id, out usageCount);
 						usageCount++;
 						templatesUsed[id] = usageCount;
-						cTemplatesUsed++;
+						cObjectsWithTemplate++;
 					}
 				}
 			}
 
 			if (debugMode)
 			{
-				logger.Debug("{0:N0} different templates used by {1:N0} objects", templatesUsed.Count, cTemplatesUsed);
+				logger.Debug("{0:N0} different templates used by {1:N0} objects", templatesUsed.Count, cObjectsWithTemplate);
 
 				foreach (KeyValuePair<ulong, int> pair in templatesUsed)
 				{
@@ -214,7 +214,7 @@ namespace Elravo.Api
 
 			// 4. Estimate the overall complexity
 
-			long numberOfProperties = 0;
+			long modelsToCheck = 0;
 			// Integer math: 10,000 models give 4,000.
 			long totalObjects = (repo.ModelCount * 40L) / 100;  // only estimated 40% of all objects
 			foreach (KeyValuePair<string, int> pair in queriesUsed)
@@ -250,31 +250,31 @@ namespace Elravo.Api
 
 				// With 4,000 estimated objects, a FROM SELF query used by 5 objects adds 5 *
 				// (4,000 * 30 / 100) = 6,000.
-				numberOfProperties += usageCount * ((totalObjects * loadFactor) / 100);
+				modelsToCheck += usageCount * ((totalObjects * loadFactor) / 100);
 
 			}
 
 			// Powers of ten set the tiers: above 10,000 Low, 100,000 Normal, 1,000,000 High,
 			// 10,000,000 VeryHigh; the 6,000 above alone stays VeryLow.
 			Complexity result = Complexity.VeryLow;
-			if (numberOfProperties > 10000L)
+			if (modelsToCheck > 10000L)
 			{
 				result = Complexity.Low;
 			}
-			if (numberOfProperties > 100000L)
+			if (modelsToCheck > 100000L)
 			{
 				result = Complexity.Normal;
 			}
-			if (numberOfProperties > 1000000L)
+			if (modelsToCheck > 1000000L)
 			{
 				result = Complexity.High;
 			}
-			if (numberOfProperties > 10000000L)
+			if (modelsToCheck > 10000000L)
 			{
 				result = Complexity.VeryHigh;
 			}
 
-			logger.Debug("Estimated number of models to check: {0:N0}", numberOfProperties, result);
+			logger.Debug("Estimated number of models to check: {0:N0}", modelsToCheck, result);
 
 			return result;
 		}

@@ -388,7 +388,7 @@ namespace Elravo.Api
 			IComparable primaryKey1 = aSe1.Key;
 			IComparable primaryKey2 = aSe2.Key;
 
-			int sortIsMinusOne = (SortDefinition[startIndex].SortDirection == SortDirection.Descending) ? -1 : 1;
+			int directionSign = (SortDefinition[startIndex].SortDirection == SortDirection.Descending) ? -1 : 1;
 
 			int result;
 			// On this field a null key sorts before non-null keys when ascending and after them
@@ -401,14 +401,14 @@ namespace Elravo.Api
 				}
 				else
 				{
-					return -1 * sortIsMinusOne;
+					return -1 * directionSign;
 				}
 			}
 			else
 			{
 				if (primaryKey2 == null)
 				{
-					return sortIsMinusOne;
+					return directionSign;
 				}
 
 				result = primaryKey1.CompareTo(primaryKey2);

@@ -76,7 +76,7 @@ namespace Elravo.Api.Filters
                 return false;
             }
 
-            bool followBySize = (AscendField == null) || (AscendField.ToString() == "Parent");
+            bool followParent = (AscendField == null) || (AscendField.ToString() == "Parent");
             while (true)
             {
                 // The Id comparison comes before the Project check, so a Project candidate can
@@ -93,7 +93,7 @@ namespace Elravo.Api.Filters
                     break;
                 }
 
-                if (followBySize)
+                if (followParent)
                 {
                     var itHModel = itModel as HierarchicalModel;
                     if (itHModel == null)

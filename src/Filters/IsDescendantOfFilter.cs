@@ -70,7 +70,7 @@ namespace Elravo.Api.Filters
             bool isMatch = false;
 
             BaseModel itModel = aCandidate;
-            bool followBySize = ((AscendField == null) || (AscendField.ToString() == "Parent"));
+            bool followParent = ((AscendField == null) || (AscendField.ToString() == "Parent"));
             while (true)
             {
                 // The Id check comes before the Project check, so a Project whose Id is TargetId
@@ -87,7 +87,7 @@ namespace Elravo.Api.Filters
                     break;
                 }
 
-                if (followBySize)
+                if (followParent)
                 {
                     var itHModel = itModel as HierarchicalModel;
                     if (itHModel == null)

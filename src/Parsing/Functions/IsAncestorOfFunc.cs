@@ -66,10 +66,10 @@ namespace Elravo.Api.Parsing.Functions
 			if (lToken.IsSeparator())
 			{
 				// are there two tokens after the first separator?
-				Token lToken2 = aTokens.GetToken(i + 1);
+				Token lNextToken = aTokens.GetToken(i + 1);
 				// An identifier after the comma is read as the property name. Anything else leaves
 				// i on the comma for the distance checks below.
-				if (lToken2 is IdentifierToken)
+				if (lNextToken is IdentifierToken)
 				{
 					++i;
 					// ok, they tokens are a comma and an identitfier token, so it must be the second argument
@@ -87,40 +87,40 @@ namespace Elravo.Api.Parsing.Functions
 			if (lToken.IsSeparator())
 			{
 				// are there two tokens after the first separator?
-				Token lIntToken = aTokens.GetToken(i + 1);
-				var lIntIntToken = lIntToken as IntegerNumberToken;
+				Token lNextToken = aTokens.GetToken(i + 1);
+				var lIntToken = lNextToken as IntegerNumberToken;
 				// A comma must be followed by an integer. For example, (self, 3, 1) gives
 				// MaxDistance 3 and MinDistance 1, and (self, Link, 2) gives a field plus
 				// MaxDistance 2.
-				if (lIntIntToken != null)
+				if (lIntToken != null)
 				{
 					// Values outside the Int32 range make Convert.ToInt32 throw OverflowException,
 					// not a ParseException.
-					lFilter.MaxDistance = Convert.ToInt32(lIntIntToken.NumberValue);
+					lFilter.MaxDistance = Convert.ToInt32(lIntToken.NumberValue);
 					i += 2;
 					lToken = aTokens.GetToken(i);
 				}
 				else
 				{
-					throw new ParseException(lIntToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lIntToken.Value);
+					throw new ParseException(lNextToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lNextToken.Value);
 				}
 			}
-			// if there is a comma, there must be a third parameter
+			// if there is a comma, there must be a fourth parameter
 			if (lToken.IsSeparator())
 			{
 				// are there two tokens after the first separator?
-				Token lIntToken = aTokens.GetToken(i + 1);
-				var lIntIntToken = lIntToken as IntegerNumberToken;
-				if (lIntIntToken != null)
+				Token lNextToken = aTokens.GetToken(i + 1);
+				var lIntToken = lNextToken as IntegerNumberToken;
+				if (lIntToken != null)
 				{
 					// No further distance is read after this one. A later comma is rejected by
 					// EnsureEndOfList at i.
-					lFilter.MinDistance = Convert.ToInt32(lIntIntToken.NumberValue);
+					lFilter.MinDistance = Convert.ToInt32(lIntToken.NumberValue);
 					i += 2;
 				}
 				else
 				{
-					throw new ParseException(lIntToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lIntToken.Value);
+					throw new ParseException(lNextToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lNextToken.Value);
 				}
 			}
 

@@ -66,10 +66,10 @@ namespace Elravo.Api.Parsing.Functions
 			if (lToken.IsSeparator())
 			{
 				// are there two tokens after the first separator?
-				Token lToken2 = aTokens.GetToken(i + 1);
+				Token lNextToken = aTokens.GetToken(i + 1);
 				// The second argument is optional and recognised only by being an identifier. An
 				// integer after the comma is left for the distance blocks.
-				if (lToken2 is IdentifierToken)
+				if (lNextToken is IdentifierToken)
 				{
 					++i;
 					// ok, they tokens are a comma and an identitfier token, so it must be the second argument
@@ -88,38 +88,38 @@ namespace Elravo.Api.Parsing.Functions
 			if (lToken.IsSeparator())
 			{
 				// are there two tokens after the first separator?
-				Token lIntToken = aTokens.GetToken(i + 1);
-				var ldIntIntToken = lIntToken as IntegerNumberToken;
+				Token lNextToken = aTokens.GetToken(i + 1);
+				var lIntToken = lNextToken as IntegerNumberToken;
 				// Any non-integer after a comma fails here, e.g. (self, "x").
-				if (ldIntIntToken != null)
+				if (lIntToken != null)
 				{
 					// Convert.ToInt32 throws OverflowException when the value exceeds the Int32
 					// range.
-					lFilter.MaxDistance = Convert.ToInt32(ldIntIntToken.NumberValue);
+					lFilter.MaxDistance = Convert.ToInt32(lIntToken.NumberValue);
 					i += 2;
 					lToken = aTokens.GetToken(i);
 				}
 				else
 				{
-					throw new ParseException(lIntToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lIntToken.Value);
+					throw new ParseException(lNextToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lNextToken.Value);
 				}
 			}
-			// if there is a comma, there must be a third parameter
+			// if there is a comma, there must be a fourth parameter
 			if (lToken.IsSeparator())
 			{
 				// are there two tokens after the first separator?
-				Token lIntToken = aTokens.GetToken(i + 1);
-				var ldIntIntToken = lIntToken as IntegerNumberToken;
-				if (ldIntIntToken != null)
+				Token lNextToken = aTokens.GetToken(i + 1);
+				var lIntToken = lNextToken as IntegerNumberToken;
+				if (lIntToken != null)
 				{
 					// For example, (self, 5, 2) ends with MaxDistance 5 and MinDistance 2. A
 					// single integer sets only MaxDistance.
-					lFilter.MinDistance = Convert.ToInt32(ldIntIntToken.NumberValue);
+					lFilter.MinDistance = Convert.ToInt32(lIntToken.NumberValue);
 					i += 2;
 				}
 				else
 				{
-					throw new ParseException(lIntToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lIntToken.Value);
+					throw new ParseException(lNextToken, "{{ExpectingInteger}}An integer value was expected but '{0}' was found.", lNextToken.Value);
 				}
 			}
 

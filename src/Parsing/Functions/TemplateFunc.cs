@@ -54,7 +54,7 @@ namespace Elravo.Api.Parsing.Functions
       }
 
       // Templates are fetched once per call and then searched for every name in the list.
-      var templateTypes = ModelRepository.Instance.GetModels<ModelTemplate>();
+      var templates = ModelRepository.Instance.GetModels<ModelTemplate>();
 
       // template(=|==|!=|!==) -> IdentifierToken [,IdentifierToken]
       do
@@ -71,11 +71,11 @@ namespace Elravo.Api.Parsing.Functions
         ulong templateId = 0UL;
         // Linear search with case-sensitive ordinal string equality; the first template whose
         // TechnicalName matches supplies the Id.
-        foreach (var templateType in templateTypes)
+        foreach (var template in templates)
         {
-          if (templateType.TechnicalName == idToken.Identifier)
+          if (template.TechnicalName == idToken.Identifier)
           {
-            templateId = templateType.Id;
+            templateId = template.Id;
             break;
           }
         }
