@@ -257,13 +257,13 @@ namespace Elravo.Api
 		{
 			// Only the IDiagramItem check guards this setter; the item is then cast directly to
 			// ICBackgroundColor and the value directly to Color.
-			var bcCast = aModel as IDiagramItem;
-			if (bcCast == null)
+			var diCast = aModel as IDiagramItem;
+			if (diCast == null)
 			{
 				return;
 			}
 
-			((ICBackgroundColor)bcCast).BackgroundColor = (Color)aValue;
+			((ICBackgroundColor)diCast).BackgroundColor = (Color)aValue;
 		}
 
 		/// <summary>
@@ -303,7 +303,7 @@ namespace Elravo.Api
 			if (!bbcode.StartsWith(openSizeToken, StringComparison.InvariantCultureIgnoreCase) &&
 				!bbcode.EndsWith(closeSizeToken))
 			{
-				bbcode = string.Concat("[size=11]", bbcode, "[/size]");
+				bbcode = string.Concat("[size=11]", bbcode, closeSizeToken);
 			}
 
 			try
@@ -313,7 +313,7 @@ namespace Elravo.Api
 			}
 			catch (Exception exc)
 			{
-				Utils.Manifests.ApplicationManifest.GetLogger().DumpException(exc, String.Format("Failed to parse BB Code"));
+				Utils.Manifests.ApplicationManifest.GetLogger().DumpException(exc, "Failed to parse BB Code");
 			}
 
 		}

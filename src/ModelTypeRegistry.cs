@@ -176,21 +176,20 @@ namespace Elravo.Api
 				{
 					continue;
 				}
-				PropertyInfo p = property;
 				var info = new ModelPropertyInfo
 				{
-					Name = p.Name,
+					Name = property.Name,
 					DataType = type.DataType,
 					DataSubType = type.DataSubType,
-					AlwaysReadonly = p.SetMethod == null || !p.SetMethod.IsPublic,
-					GetValue = o => p.GetValue(o),
-					SetValue = (o, v) => p.SetValue(o, v),
+					AlwaysReadonly = property.SetMethod == null || !property.SetMethod.IsPublic,
+					GetValue = o => property.GetValue(o),
+					SetValue = (o, v) => property.SetValue(o, v),
 				};
-				if (p.PropertyType.IsEnum)
+				if (property.PropertyType.IsEnum)
 				{
-					info.EnumValues = Enum.GetNames(p.PropertyType).ToDictionary(n => n, n => Convert.ToInt32(Enum.Parse(p.PropertyType, n)));
+					info.EnumValues = Enum.GetNames(property.PropertyType).ToDictionary(n => n, n => Convert.ToInt32(Enum.Parse(property.PropertyType, n)));
 				}
-				descriptor.Properties[p.Name.ToLowerInvariant()] = info;
+				descriptor.Properties[property.Name.ToLowerInvariant()] = info;
 			}
 			if (typeof(IDiagramItem).IsAssignableFrom(aType))
 			{

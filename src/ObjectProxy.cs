@@ -495,8 +495,8 @@ namespace Elravo.Api
 		/// Adds an element to the specified list
 		/// </summary>
 		/// <param name="aFieldDescriptor">The FieldDescriptor</param>
-		/// <param name="aModel">The model</param>
-		private void AddElementToList(FieldDescriptor aFieldDescriptor, ObjectProxy aModel)
+		/// <param name="aElement">The element</param>
+		private void AddElementToList(FieldDescriptor aFieldDescriptor, ObjectProxy aElement)
 		{
 			// Resolving the model first makes a deleted object fail with ModelNotFound before the
 			// read-only check can report AccessDenied.
@@ -515,16 +515,16 @@ namespace Elravo.Api
 			ICustodianObservableList rList = GetObjectReferenceList(aFieldDescriptor, model);
 			// Appending means inserting at Count. A property without a list gets index 0, which
 			// IsInsertionIndexValid accepts for a null list.
-			InsertElementIntoListInternal(aFieldDescriptor, aModel, rList == null ? 0 : rList.Count);
+			InsertElementIntoListInternal(aFieldDescriptor, aElement, rList == null ? 0 : rList.Count);
 		}
 
 		/// <summary>
 		/// Inserts an element into the specified list
 		/// </summary>
 		/// <param name="aFieldDescriptor"></param>
-		/// <param name="aModel"></param>
+		/// <param name="aElement"></param>
 		/// <param name="aIndex"></param>
-		private void InsertElementIntoList(FieldDescriptor aFieldDescriptor, ObjectProxy aModel, int aIndex)
+		private void InsertElementIntoList(FieldDescriptor aFieldDescriptor, ObjectProxy aElement, int aIndex)
 		{
 			// This path does not resolve the model first. For a deleted object IsReadOnly treats
 			// the missing model as read-only, so AccessDenied is thrown instead of ModelNotFound.
@@ -538,16 +538,16 @@ namespace Elravo.Api
 				throw new ElravoApiException(ErrorCode.AccessDenied);
 			}
 
-			InsertElementIntoListInternal(aFieldDescriptor, aModel, aIndex);
+			InsertElementIntoListInternal(aFieldDescriptor, aElement, aIndex);
 		}
 
 		/// <summary>
 		/// Removes the specific element from the specific list
 		/// </summary>
 		/// <param name="aFieldDescriptor"></param>
-		/// <param name="aModel"></param>
+		/// <param name="aElement"></param>
 		/// <returns></returns>
-		private void RemoveElementFromList(FieldDescriptor aFieldDescriptor, ObjectProxy aModel)
+		private void RemoveElementFromList(FieldDescriptor aFieldDescriptor, ObjectProxy aElement)
 		{
 			EnsureModel();
 			if (IsReadOnly)
@@ -562,7 +562,7 @@ namespace Elravo.Api
 
 			// Removal goes by object id, and the first matching element is removed. An element
 			// that is not in the list is ignored without error.
-			int rIndex = FindIndex(aFieldDescriptor, aModel);
+			int rIndex = FindIndex(aFieldDescriptor, aElement);
 			if (rIndex >= 0)
 			{
 				RemoveElementFromListAtIndex(aFieldDescriptor, rIndex);
@@ -634,14 +634,14 @@ namespace Elravo.Api
 		/// Inserts an element into the specified list (performed by the editor AFTER checking the constraints).
 		/// </summary>
 		/// <param name="aFieldDescriptor"></param>
-		/// <param name="aModel"></param>
+		/// <param name="aElement"></param>
 		/// <param name="aIndex"></param>
-		private void InsertElementIntoListInternal(FieldDescriptor aFieldDescriptor, ObjectProxy aModel, int aIndex)
+		private void InsertElementIntoListInternal(FieldDescriptor aFieldDescriptor, ObjectProxy aElement, int aIndex)
 		{
 		    // Both this model and the inserted one must still exist. If either is missing,
 		    // ModelNotFound is thrown before anything changes.
 		    BaseModel model = EnsureModel();
-            BaseModel modelValue = aModel.EnsureModel();
+            BaseModel modelValue = aElement.EnsureModel();
 
 			ICustodianObservableList rList = GetObjectReferenceList(aFieldDescriptor, model);
 
@@ -697,7 +697,7 @@ namespace Elravo.Api
 											// Asset lists hold the model instance directly, which
 											// is why FindIndex casts their elements to
 											// BusinessModel.
-											rObj = (modelValue);
+											rObj = modelValue;
 											break;
 
 										case PropertyDataSubType.Object:
@@ -706,7 +706,7 @@ namespace Elravo.Api
 											// inserted object. The list therefore receives a
 											// reference item rather than the model.
 											Type modelDependencyItemType = rList.ElementType.DotNetType;
-											rObj = Utils.StaticUtils.ReflectUtils.FastCreateObject(modelDependencyItemType, new Type[] { typeof(ulong) }, new object[] { aModel.Id });
+											rObj = Utils.StaticUtils.ReflectUtils.FastCreateObject(modelDependencyItemType, new Type[] { typeof(ulong) }, new object[] { aElement.Id });
 											break;
 
 										default:
@@ -724,14 +724,14 @@ namespace Elravo.Api
 		/// Determines whether we may insert a model into the list
 		/// </summary>
 		/// <param name="aFieldDescriptor"></param>
-		/// <param name="aModel"></param>
+		/// <param name="aElement"></param>
 		/// <param name="aIndex"></param>
 		/// <returns></returns>
-		private bool MayInsertToList(FieldDescriptor aFieldDescriptor, ObjectProxy aModel, int aIndex)
+		private bool MayInsertToList(FieldDescriptor aFieldDescriptor, ObjectProxy aElement, int aIndex)
 		{
 			// Both models must exist, or ModelNotFound is thrown before any rule is checked.
 			BaseModel model = EnsureModel();
-			BaseModel modelValue = aModel.EnsureModel();
+			BaseModel modelValue = aElement.EnsureModel();
 
 			ICustodianObservableList rList = GetObjectReferenceList(aFieldDescriptor, model);
 
@@ -777,8 +777,8 @@ namespace Elravo.Api
 		                // the model's class, and an unknown property name is refused.
 		                if (aFieldDescriptor.IsCustomProperty)
 		                {
-		                    TraitOverride aFindTrait = ModelTypeRegistry.FindTrait(aModel, aFieldDescriptor);
-		                    return ModelTypeRegistry.IsValidCmtStripObject(new ModelReference<TraitOverride>(aFindTrait), aFieldDescriptor, aModelValue);
+		                    TraitOverride traitDef = ModelTypeRegistry.FindTrait(aModel, aFieldDescriptor);
+		                    return ModelTypeRegistry.IsValidCmtStripObject(new ModelReference<TraitOverride>(traitDef), aFieldDescriptor, aModelValue);
 		                }
 
 		                ModelTypeDescriptor lModelTypeDescriptor = ModelTypeRegistry.GetOrCreateDescriptor(aModel.GetType());
@@ -825,9 +825,9 @@ namespace Elravo.Api
 		/// Finds the index of the specific object in the list
 		/// </summary>
 		/// <param name="aFieldDescriptor"></param>
-		/// <param name="aModel"></param>
+		/// <param name="aElement"></param>
 		/// <returns></returns>
-		private int FindIndex(FieldDescriptor aFieldDescriptor, ObjectProxy aModel)
+		private int FindIndex(FieldDescriptor aFieldDescriptor, ObjectProxy aElement)
 		{
 			BaseModel model = EnsureModel();
 			ICustodianObservableList rList = GetObjectReferenceList(aFieldDescriptor, model);
@@ -842,13 +842,13 @@ namespace Elravo.Api
 			switch (aFieldDescriptor.DataSubType)
 			{
 				case PropertyDataSubType.Attachment:
-					return rList.FindIndexBase(o => ((ModelDependency)o).CurrentModel.Id == aModel.Id);
+					return rList.FindIndexBase(o => ((ModelDependency)o).CurrentModel.Id == aElement.Id);
 
 				case PropertyDataSubType.Asset:
-                    return rList.FindIndexBase(o => ((BusinessModel)o).Id == aModel.Id);
+                    return rList.FindIndexBase(o => ((BusinessModel)o).Id == aElement.Id);
 
 				case PropertyDataSubType.Object:
-					return rList.FindIndexBase(o => ((IModelReference)o).Id == aModel.Id);
+					return rList.FindIndexBase(o => ((IModelReference)o).Id == aElement.Id);
 
 				default:
 					throw new ElravoApiException(ErrorCode.OperationNotValid);
@@ -1235,7 +1235,7 @@ namespace Elravo.Api
         #region Model management
 
         /// <summary>
-        /// Fetches the model representend by this HNode from the Repository; if it's null, it will be re-fetched again
+        /// Fetches the model represented by this proxy from the Repository; if it's null, it will be re-fetched again
         /// </summary>
         /// <returns></returns>
         private BaseModel TryEnsureModel()
@@ -1369,7 +1369,7 @@ namespace Elravo.Api
 			throw new ElravoApiException(ErrorCode.ExpectedConnectableObject);
 		}
 
-		#region Internal: point/size
+		#region Internal: model access and modes
 
 		/// <summary>
 		/// Gets the model referenced by this proxy.
@@ -1399,7 +1399,7 @@ namespace Elravo.Api
 			mUnsafe = aIsUnsafe;
 		}
 
-		#endregion Internal: point/size
+		#endregion Internal: model access and modes
 
 		#region Expresso API
 
@@ -1446,7 +1446,6 @@ namespace Elravo.Api
 			}
 
 			ScriptingManager sm = ScriptingManager.Instance;
-			TraitManager tm = TraitManager.Instance;
 
 			ScriptExpressionTypes type;
 			// The expected expression type depends on where the script lives. A template property
@@ -2279,7 +2278,7 @@ namespace Elravo.Api
         }
 
         /// <summary>
-        /// Determines if an object reference with the specified name may be set with the given AttachmentProxy (which must exist.).
+        /// Determines if an object reference with the specified name may be set with the given proxy (which must exist.).
         /// </summary>
         /// <param name="aPropertyName">Name of the property.</param>
         /// <param name="aAttachment">The attachment.</param>
@@ -2293,7 +2292,7 @@ namespace Elravo.Api
                 return false;
             }
 
-            FieldDescriptor aDesc = FindColumn(aPropertyName);
+            FieldDescriptor desc = FindColumn(aPropertyName);
 
             var model = this.EnsureModel();
             var modelValue = aAttachment.EnsureModel();
@@ -2302,13 +2301,13 @@ namespace Elravo.Api
             // slot against the defining trait; other template sub types return false. Built-in
             // properties use the slot rule of their property info, and an unknown name returns
             // false.
-            if (aDesc.IsCustomProperty)
+            if (desc.IsCustomProperty)
             {
-                switch (aDesc.DataSubType)
+                switch (desc.DataSubType)
                 {
                     case PropertyDataSubType.Attachment:
                         {
-                            var traitDef = ModelTypeRegistry.FindTrait(model, aDesc);
+                            var traitDef = ModelTypeRegistry.FindTrait(model, desc);
                             return ModelTypeRegistry.IsValidCmtSlotObject(new ModelReference<TraitOverride>(traitDef), (BusinessModel)modelValue);
                         }
                 }
@@ -2317,7 +2316,7 @@ namespace Elravo.Api
             {
                 var modelType = ModelTypeRegistry.GetOrCreateDescriptor(model.GetType());
                 ModelPropertyInfo propInfo;
-                if (!modelType.Properties.TryGetValue(aDesc.FieldName.ToLowerInvariant(), out propInfo))
+                if (!modelType.Properties.TryGetValue(desc.FieldName.ToLowerInvariant(), out propInfo))
                 {
                     return false;
                 }

@@ -98,7 +98,7 @@ namespace Elravo.Api
 
 			var nameChecker = new ListDictionary<string, string>();
 			var allColumns = new List<string>();
-			var mtd = new HashSet<Type>();
+			var modelTypes = new HashSet<Type>();
 
 			// Each template is expanded once, however many rows use it.
 			var templatesUsed = new HashSet<ulong>();
@@ -111,7 +111,7 @@ namespace Elravo.Api
 					continue;
 				}
 
-				mtd.Add(row.UnwrapModel().GetType());
+				modelTypes.Add(row.UnwrapModel().GetType());
 
 				{
 					ulong templateId = row.GetTemplateId();
@@ -126,7 +126,7 @@ namespace Elravo.Api
 								foreach (FeatureOverride fo in template.Features)
 								{
 									// never add the same feature twice!
-									var f = fo.BaseFeature.Model as FeatureBlueprint;
+									var f = fo.BaseFeature.Model;
 									if (!featuresUsed.Contains(f.Id))
 									{
 										featuresUsed.Add(fo.Id);
@@ -145,7 +145,7 @@ namespace Elravo.Api
 				}
 			}
 
-			foreach (Type modelType in mtd)
+			foreach (Type modelType in modelTypes)
 			{
 				var nameList = new List<string>();
 				ModelTypeDescriptor typeDescriptor = ModelTypeRegistry.GetDescriptor(modelType);
@@ -263,9 +263,9 @@ namespace Elravo.Api
 				}
 				case PropertyDataType.MultipleObjectReference:
 				{
-					var mmr = value as IList<ObjectProxy>;
+					var proxies = value as IList<ObjectProxy>;
 					var sb = new StringBuilder();
-					foreach (ObjectProxy proxy in mmr)
+					foreach (ObjectProxy proxy in proxies)
 					{
 						if (sb.Length > 0)
 						{

@@ -298,8 +298,6 @@ namespace Elravo.Api.Filters
                 {
                     return false;
                 }
-
-                mRegEx = new Regex(CompareText, lRegExOptions);
             }
 
             return true;
@@ -402,17 +400,17 @@ namespace Elravo.Api.Filters
         {
             if (aModel.InputPins != null && aModel.InputPins.Count > 0)
             {
-                foreach (Pin aPin in GetPins(aModel.InputPins))
+                foreach (Pin lPin in GetPins(aModel.InputPins))
                 {
-                    yield return (ScriptingManager.Instance.ConvertScriptToDesignForm(aPin));
+                    yield return (ScriptingManager.Instance.ConvertScriptToDesignForm(lPin));
                 }
             }
 
             if (aModel.OutputPins != null && aModel.OutputPins.Count > 0)
             {
-                foreach (Pin aPin in GetPins(aModel.OutputPins))
+                foreach (Pin lPin in GetPins(aModel.OutputPins))
                 {
-                    yield return (ScriptingManager.Instance.ConvertScriptToDesignForm(aPin));
+                    yield return (ScriptingManager.Instance.ConvertScriptToDesignForm(lPin));
                 }
             }
         }
@@ -433,11 +431,11 @@ namespace Elravo.Api.Filters
             if (aCandidate.HasOptTechnicalName())
                 yield return (aCandidate.GetResolvedOptTechnicalName());
 
-            DialogFragment lDlgFraqgment = aCandidate as DialogFragment;
-            if (lDlgFraqgment != null)
+            DialogFragment lDialogFragment = aCandidate as DialogFragment;
+            if (lDialogFragment != null)
             {
-                yield return (lDlgFraqgment.StageDirections);
-                yield return (lDlgFraqgment.PreviewText);
+                yield return (lDialogFragment.StageDirections);
+                yield return (lDialogFragment.PreviewText);
             }
 
             ConnectableModel lConnectable = aCandidate as ConnectableModel;
@@ -458,11 +456,11 @@ namespace Elravo.Api.Filters
                 }
             }
 
-            var lTraitSet = aCandidate as INamespace;
-            if (lTraitSet != null)
+            var lNamespace = aCandidate as INamespace;
+            if (lNamespace != null)
             {
-                yield return (lTraitSet.ScriptingName);
-                yield return (lTraitSet.Text);
+                yield return (lNamespace.ScriptingName);
+                yield return (lNamespace.Text);
             }
         }
     }

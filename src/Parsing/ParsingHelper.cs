@@ -291,14 +291,14 @@ namespace Elravo.Api.Parsing
         /// <summary>
         /// Parses a field descriptor from a list of tokens that represent a db query.
         /// </summary>
-        /// <param name="aTokenizer">The token list that represents a db query.</param>
+        /// <param name="aTokens">The token list that represents a db query.</param>
         /// <param name="aTokenIndex">The token index where the field descriptor starts.</param>
         /// <param name="aFieldDescriptor">The field descriptor.</param>
         /// <returns>The token index of the token following the field descriptor.</returns>
-        public static int ParseFieldName(TokenList aTokenizer, int aTokenIndex, out FieldDescriptor aFieldDescriptor)
+        public static int ParseFieldName(TokenList aTokens, int aTokenIndex, out FieldDescriptor aFieldDescriptor)
         {
             // Plain form: wildcards are not accepted and a leading 'not' is not consumed.
-            return ParseFieldName(aTokenizer, aTokenIndex, false, false, out aFieldDescriptor);            
+            return ParseFieldName(aTokens, aTokenIndex, false, false, out aFieldDescriptor);            
         }
         
         /// <summary>
@@ -308,25 +308,25 @@ namespace Elravo.Api.Parsing
         /// <item>the field group and the field name</item>
         /// </list>
         /// </summary>
-        /// <param name="aTokenizer">The tokenizer.</param>
+        /// <param name="aTokens">The token list.</param>
         /// <param name="aTokenIndex">Index of the current token.</param>
         /// <param name="aAllowWildcard">if set to <c>true</c> [allow wildcard].</param>
         /// <param name="aFieldDescriptor">The field descriptor.</param>
         /// <returns>The new token index.</returns>
         /// <exception cref="ParseException">Thrown when the provided string does not represent a valid field name.</exception>
-        public static int ParseFieldName(TokenList aTokenizer, int aTokenIndex, bool aAllowWildcard, bool aInvertAllowed,
+        public static int ParseFieldName(TokenList aTokens, int aTokenIndex, bool aAllowWildcard, bool aInvertAllowed,
                                          out FieldDescriptor aFieldDescriptor)
         {
             aFieldDescriptor = new FieldDescriptor();
 
-            Token token = aTokenizer.GetToken(aTokenIndex);
+            Token token = aTokens.GetToken(aTokenIndex);
             // A leading 'not' is only consumed when aInvertAllowed is true. Otherwise the 'not'
             // token reaches the identifier check below and fails it.
             if (aInvertAllowed && token.IsReservedWord(ReservedWordToken.ReservedWords.Not))
             {
                 aFieldDescriptor.InvertGroup = true;
                 aTokenIndex++;
-                token = aTokenizer.GetToken(aTokenIndex);
+                token = aTokens.GetToken(aTokenIndex);
             }
 
             // The first token must be an identifier; the error points at whatever token is found
@@ -344,7 +344,7 @@ namespace Elravo.Api.Parsing
 
             // Looks at the token after the identifier to choose between the wildcard, dotted and
             // plain forms.
-            token = aTokenizer.GetToken(aTokenIndex);
+            token = aTokens.GetToken(aTokenIndex);
 
             // Wildcard form: a Star operator token directly after the identifier. Example: "Meta"
             // at index 3 and "*" at 4 give FeatureName "Meta", FieldName null and AllFields true,
@@ -376,7 +376,7 @@ namespace Elravo.Api.Parsing
                  * column.
                  */
                 aTokenIndex++;
-                token = aTokenizer.GetToken(aTokenIndex);
+                token = aTokens.GetToken(aTokenIndex);
                 idToken = token as IdentifierToken;
                 if (idToken == null)
                 {
@@ -482,14 +482,13 @@ namespace Elravo.Api.Parsing
         /// <exception cref="ParseException">When parsing went wrong.</exception>
         public static int ParseCustomRelation<TEnumType>(TokenList aTokenList, int aTokenIndex, out TEnumType aRelation, out bool aEndReached)
         {
-            Token opToken = aTokenList.GetToken(aTokenIndex);
+            Token tmpToken = aTokenList.GetToken(aTokenIndex);
             // Enum.Parse runs with ignoreCase true, so "Contains" and "contains" give the same
             // value. Unlike ParseRelation, this method handles no 'not' prefix.
             Type t = typeof(TEnumType);
 
             aRelation = default(TEnumType);
 
-            Token tmpToken = opToken;
             var op = tmpToken as IdentifierToken;
             if (op == null)
             {
@@ -761,15 +760,15 @@ namespace Elravo.Api.Parsing
 
         /// <summary>
         /// Only Equal and NotEqual are restricted. A count of 0 or 1 passes, while 2 or more throws
-        /// and points at aStartToken. Other relations accept any count.
+        /// and points at aStartIndex. Other relations accept any count.
         /// </summary>
-        public static void EnsureSingleElementForEquality(TokenList aTokens, int aStartToken, CommonFilterRelation aRelation, int aCount)
+        public static void EnsureSingleElementForEquality(TokenList aTokens, int aStartIndex, CommonFilterRelation aRelation, int aCount)
         {
             if (aRelation == CommonFilterRelation.Equal || aRelation == CommonFilterRelation.NotEqual)
             {
                 if (aCount > 1)
                 {
-                    throw new ParseException(aTokens.GetToken(aStartToken), "{{UniqueInputForEquality}}Only one single element is allowed as input for 'equal' and 'not equal' comparison, but we found {0} elements.", aCount);
+                    throw new ParseException(aTokens.GetToken(aStartIndex), "{{UniqueInputForEquality}}Only one single element is allowed as input for 'equal' and 'not equal' comparison, but we found {0} elements.", aCount);
                 }
             }
         }
@@ -798,8 +797,7 @@ namespace Elravo.Api.Parsing
             if (textToken != null)
             {
                 aText = textToken.LiteralText;
-                // The compound assignment returns the incremented index, which is aIndex + 1.
-                return aIndex += 1;
+                return aIndex + 1;
             }
             if (value.IsReservedWord(ReservedWordToken.ReservedWords.Self))
             {

@@ -66,7 +66,7 @@ namespace Elravo.Api.Parsing.Functions
         // An integer counts 100 ns ticks from DateTime.MinValue in UTC. So 0 gives
         // DateTime.MinValue and 864000000000 gives exactly one day later. A negative or too large
         // count makes the DateTime constructor throw ArgumentOutOfRangeException.
-        filter.DateTime = new DateTime(Convert.ToInt64(numberToken.NumberValue), DateTimeKind.Utc);
+        filter.DateTime = new DateTime(numberToken.NumberValue, DateTimeKind.Utc);
         // The "s" format prints to whole seconds, so the filter name drops any sub-second part the
         // ticks carry.
         filter.Name = String.Format("CompareDateTime({0}, {1}, {2})", aField, filter.Relation, filter.DateTime.ToString("s"));
