@@ -1,8 +1,8 @@
 /*
  * Entry points and small helpers of the API: wrapping models into proxies and back, running model
- * changes so that every failure surfaces as an ElravoApiException, claiming a diagram item's
- * parent before the item is moved, finding objects and templates by technical name, and mapping
- * comparison operators to filter relations.
+ * changes so that every failure surfaces as an ElravoApiException, checking that a diagram
+ * item's parent is claimed before the item is moved, finding objects and templates by technical
+ * name, and mapping comparison operators to filter relations.
  */
 using System;
 using System.Linq;

@@ -28,7 +28,7 @@ namespace Elravo.Api.Filters
         }
 
         /// <summary>
-        /// The target distance from the origin.
+        /// The minimum distance from the origin.
         /// </summary>
         public int MinDistance
         {

@@ -118,7 +118,7 @@ namespace Elravo.Api.Filters
                     {
                         return string.Compare(aValue, CompareText, !IsCaseSensitive, aCulture) >= 0;
                     }
-                // The substring relations use mComparison, which is based on the current culture
+                // Contains and DoesNotContain use mComparison, which is based on the current culture
                 // rather than on aCulture.
                 case CommonFilterRelation.Contains:
                     {

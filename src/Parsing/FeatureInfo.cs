@@ -127,7 +127,7 @@ namespace Elravo.Api.Parsing
 							mTemplatesWithFeature.Add(lTemplate.Id);
 							if (HomeFeatureGuid == 0)
 							{
-								// this is a different template with the same feature
+								// the first template with this feature sets the home feature
 								HomeFeatureGuid = lHomeFeature.Id;
 								// Only the first matching trait decides DataType, DataSubType and
 								// the enum data.
