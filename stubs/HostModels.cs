@@ -51,11 +51,6 @@ namespace Elravo.ModelFramework.Localization
 			mTexts[CommonConsts.sUnlocalizedStringLanguageId] = aText;
 		}
 
-		public void SetString(int aLanguageId, string aText)
-		{
-			mTexts[aLanguageId] = aText;
-		}
-
 		/// <summary>The text in the language, else the unlocalised text.</summary>
 		public string GetString(int aLanguageId)
 		{
@@ -280,7 +275,7 @@ namespace Elravo.Models.Tools
 
 	public static class DiagramItemTools
 	{
-		/// <summary>The smallest width an item may have: room for its pins' labels.</summary>
+		/// <summary>The smallest width an item may have.</summary>
 		public static double GetMinWidth(BusinessModel aModel)
 		{
 			return 50;

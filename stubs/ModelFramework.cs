@@ -346,8 +346,6 @@ namespace Elravo.ModelFramework.Locking
 
 		public static LockManager Instance { get; } = new LockManager();
 
-		public string UserName { get; set; } = Environment.UserName;
-
 		public Guid UserGuid { get; set; } = Guid.NewGuid();
 
 		public bool IsAcquired(BusinessModel aModel)

@@ -276,11 +276,3 @@ namespace Elravo.Utils.Data
 		}
 	}
 }
-
-namespace Elravo.Utils.Exceptions
-{
-}
-
-namespace Elravo.Utils.Localization
-{
-}

@@ -57,10 +57,6 @@ namespace Elravo.ModelFramework.Types
 {
 	public class Color
 	{
-		public Color()
-		{
-		}
-
 		public Color(System.Windows.Media.Color aNativeColor)
 		{
 			NativeColor = aNativeColor;
