@@ -45,17 +45,17 @@ namespace Elravo.Api.Tests
 			stats.Traits.Add(strength);
 			Hero = repo.Add(new ModelTemplate { TechnicalName = "Hero" });
 			Hero.Features.Add(repo.Add(new FeatureOverride(stats)));
-			Anna = Add("Anna", 30, true, Mood.Calm, Colors(255, 0, 0), Root);
+			Anna = Add("Anna", 30, true, Mood.Calm, MakeColor(255, 0, 0), Root);
 			Anna.FeatureStorage.OriginTemplate = new ModelReference<ModelTemplate>(Hero.Id);
 			Anna.FeatureStorage.Values[strength.Id] = 7;
 			Ben = Add("Ben", 5, true, Mood.Angry, null, Anna);
-			Carl = Add("Carl", 70, false, Mood.Sad, Colors(0, 128, 0), Root);
+			Carl = Add("Carl", 70, false, Mood.Sad, MakeColor(0, 128, 0), Root);
 			Anna.Friend = Carl;
 		}
 
-		private static Elravo.ModelFramework.Types.Color Colors(byte r, byte g, byte b)
+		private static Elravo.ModelFramework.Types.Color MakeColor(byte aRed, byte aGreen, byte aBlue)
 		{
-			return new Elravo.ModelFramework.Types.Color(new Color { A = 255, R = r, G = g, B = b });
+			return new Elravo.ModelFramework.Types.Color(new Color { A = 255, R = aRed, G = aGreen, B = aBlue });
 		}
 
 		private static Character Add(string aName, int aAge, bool aAlive, Mood aMood, Elravo.ModelFramework.Types.Color aColor, HierarchicalModel aParent)
