@@ -126,7 +126,7 @@ namespace Elravo.Api
 								foreach (FeatureOverride fo in template.Features)
 								{
 									// never add the same feature twice!
-									var f = fo.BaseFeature.Model;
+									var f = fo.BaseFeature.Model as FeatureBlueprint;
 									if (!featuresUsed.Contains(f.Id))
 									{
 										featuresUsed.Add(fo.Id);
